@@ -194,7 +194,7 @@ namespace ElriRio
             // NoInlining keeps this call out of RegisterInterior's body. Otherwise the
             // loader-dependent types could be needed when RegisterInterior is compiled, before the
             // check above has run.
-            Interior.TalnedexInteriorLoader.Register(TalnedexGPT.TalnedexAssets.InteriorFlow);
+            Interior.TalnedexInteriorLoader.Register((DunGen.Graph.DungeonFlow)TalnedexGPT.TalnedexAssets.InteriorFlow);
         }
 
         // Runs every method marked with RuntimeInitializeOnLoadMethodAttribute,

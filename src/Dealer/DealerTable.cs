@@ -380,7 +380,7 @@ public class DealerTable : NetworkBehaviour
 
         if (outcome == Bust)
         {
-            bubble.Say("Bust! Too bad for you.", severe: true);
+            bubble.Say("Bust! Too bad for you.", danger: true);
             if (view != null)
             {
                 view.Play(DealerSounds.Bust, 1f);
@@ -410,7 +410,7 @@ public class DealerTable : NetworkBehaviour
                 break;
             default:
                 bubble.Say(outcome == Forfeit ? "Walking away? That's mine, then." : "House wins. That's mine now.",
-                    severe: true);
+                    danger: true);
                 if (view != null) view.Play(DealerSounds.Lose, 1f);
                 break;
         }

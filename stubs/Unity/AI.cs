@@ -1,0 +1,164 @@
+// Stand-in for Unity's navigation: a flat floor at height 0 everywhere outside solid boxes.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.AI;
+
+public enum ObstacleAvoidanceType
+{
+    NoObstacleAvoidance = 0,
+    LowQualityObstacleAvoidance = 1,
+}
+
+public enum NavMeshObstacleShape
+{
+    Capsule = 0,
+    Box = 1,
+}
+
+public enum NavMeshPathStatus
+{
+    PathComplete = 0,
+    PathPartial = 1,
+    PathInvalid = 2,
+}
+
+public struct NavMeshHit
+{
+    public Vector3 position;
+    public float distance;
+    public bool hit;
+}
+
+public class NavMeshPath
+{
+    public Vector3[] corners = new Vector3[0];
+    public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
+}
+
+public static class NavMesh
+{
+    public const int AllAreas = -1;
+    private const float AgentHeight = 1.8f;
+
+    // The game's walls, floors' furniture and carving obstacles cut the floor; players, enemies
+    // and items don't.
+    private static readonly int BlockingLayers = LayerMask.GetMask("Default", "Room", "Colliders");
+
+    private static List<(Transform transform, Vector3 center, Vector3 size)> Solids()
+    {
+        var solids = Object.FindObjectsOfType<BoxCollider>()
+            .Where(b => b.Live && !b.isTrigger && (BlockingLayers & 1 << b.gameObject.layer) != 0)
+            .Select(b => (b.transform, b.center, b.size)).ToList();
+        solids.AddRange(Object.FindObjectsOfType<NavMeshObstacle>()
+            .Where(o => o.isActiveAndEnabled && o.carving).Select(o => (o.transform, o.center, o.size)));
+        return solids;
+    }
+
+    private static bool Blocked(Vector3 a, Vector3 b, List<(Transform transform, Vector3 center, Vector3 size)> solids) =>
+        solids.Any(s => BoxCollider.Crosses(s.transform, s.center, s.size, a, b));
+
+    private static bool Standable(Vector3 floor, List<(Transform transform, Vector3 center, Vector3 size)> solids) =>
+        !Blocked(floor + Vector3.up * 0.05f, floor + Vector3.up * AgentHeight, solids);
+
+    // Snaps to the floor under the point, or to the nearest free floor around it within reach.
+    public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+    {
+        hit = default;
+        var solids = Solids();
+        var floor = new Vector3(sourcePosition.x, 0f, sourcePosition.z);
+        float height = Mathf.Abs(sourcePosition.y);
+        for (float ring = 0f; ring * ring + height * height <= maxDistance * maxDistance; ring += 0.25f)
+        {
+            for (int i = 0; i < (ring == 0f ? 1 : 16); i++)
+            {
+                float angle = i * Mathf.PI / 8f;
+                var at = floor + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * ring;
+                if (!Standable(at, solids)) continue;
+                hit = new NavMeshHit { position = at, distance = Vector3.Distance(sourcePosition, at), hit = true };
+                return true;
+            }
+        }
+        return false;
+    }
+
+    // The straight line along the floor, complete unless a solid box stands in the way.
+    public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+    {
+        var solids = Solids();
+        Vector3 from = new(sourcePosition.x, 0f, sourcePosition.z), to = new(targetPosition.x, 0f, targetPosition.z);
+        bool open = Standable(from, solids) && Standable(to, solids)
+            && !Blocked(from + Vector3.up * 0.1f, to + Vector3.up * 0.1f, solids)
+            && !Blocked(from + Vector3.up * 1f, to + Vector3.up * 1f, solids);
+        path.corners = open ? new[] { from, to } : new Vector3[0];
+        path.status = open ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
+        return open;
+    }
+}
+
+public class NavMeshAgent : Behaviour
+{
+    public float radius = 0.5f;
+    public float height = 2f;
+    public float speed = 3.5f;
+    public float angularSpeed = 120f;
+    public float acceleration = 8f;
+    public float stoppingDistance;
+    public ObstacleAvoidanceType obstacleAvoidanceType;
+    private Vector3 target;
+    private bool moving;
+
+    public Vector3 destination
+    {
+        get => moving ? target : transform.position;
+        set => SetDestination(value);
+    }
+
+    public bool hasPath => moving;
+
+    public float remainingDistance => moving ? Vector3.Distance(Flat(transform.position), Flat(target)) : 0f;
+
+    public bool SetDestination(Vector3 target)
+    {
+        if (!NavMesh.SamplePosition(target, out var hit, 2f, NavMesh.AllAreas)) return false;
+        this.target = hit.position;
+        moving = true;
+        return true;
+    }
+
+    public bool Warp(Vector3 newPosition)
+    {
+        transform.position = newPosition;
+        moving = false;
+        return true;
+    }
+
+    public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) =>
+        NavMesh.CalculatePath(transform.position, targetPosition, NavMesh.AllAreas, path);
+
+    private static Vector3 Flat(Vector3 v) => new(v.x, 0f, v.z);
+
+    // Walks straight toward the destination at its speed, facing the way it goes.
+    private void Update()
+    {
+        if (!moving) return;
+        var position = transform.position;
+        var goal = new Vector3(target.x, position.y, target.z);
+        var away = goal - position;
+        if (away.magnitude <= Mathf.Max(stoppingDistance, 0.01f))
+        {
+            moving = false;
+            return;
+        }
+        transform.position = Vector3.MoveTowards(position, goal, speed * Time.deltaTime);
+        transform.rotation = Quaternion.LookRotation(away);
+    }
+}
+
+public class NavMeshObstacle : Behaviour
+{
+    public NavMeshObstacleShape shape;
+    public Vector3 center;
+    public Vector3 size = Vector3.one;
+    public bool carving;
+}
