@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using ElriRio.TalnedexGPT;
 using UnityEngine;
 
 namespace ElriRio.Example;
@@ -8,7 +9,8 @@ namespace ElriRio.Example;
 /// <summary>
 /// The start: `example [--root folder] [--without Plugin.dll]...`. The game's folders go under
 /// root (by default Game/ next to this program), and the plugins named after --without are left
-/// out of the plugin folder.
+/// out of the plugin folder. It loads the plugins, then plays one short round at TalnedexChat HQ
+/// on Experimentation.
 /// </summary>
 public static class Program
 {
@@ -19,8 +21,27 @@ public static class Program
         var rootAt = Array.IndexOf(args, "--root");
         if (rootAt >= 0 && rootAt + 1 < args.Length) root = args[rootAt + 1];
 
+        // A first start gets a short wait for TalnedexGPT, so the round stays short.
+        var config = Path.Combine(root, "BepInEx", "config", "talnedex.elririo.cfg");
+        if (!File.Exists(config))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, "[TalnedexGPT]\nArrivesAfterSeconds = 5\n");
+        }
+
         Host.Start(root, without);
         // A few seconds of frames, so what the plugin loads over several frames finishes.
         Engine.Run(3f);
+        if (TalnedexGPTBuilder.EnemyType == null) return;
+
+        // The landing on Experimentation: this seed's pick is the HQ interior.
+        UnityEngine.Random.InitState(2);
+        var round = Round.Build();
+        round.Manager.GenerateNewFloor();
+        round.Manager.SpawnScrapInLevel();
+        round.Manager.SpawnSyncedProps();
+        round.Land();
+        for (float waited = 0f; waited < 300f && UnityEngine.Object.FindObjectOfType<TalnedexGPTAI>() == null; waited += 0.1f)
+            Engine.Step(0.1f);
     }
 }
