@@ -46,6 +46,9 @@ internal static class TalnedexInteriorLoader {
                 // The game's weights are read once LLL is about to set up.
                 LethalLevelLoader.Plugin.onBeforeSetup += () => MatchVanillaWeight(experimentation);
             }
+        } else {
+            // Matched by name at weight 0, so the level tags below can't add Experimentation back.
+            levelMatching.planetNames.Add(new StringWithRarity("Experimentation", 0));
         }
         // Zero or a negative value leaves every other moon out; only a positive weight adds the
         // two tags.
