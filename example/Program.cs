@@ -41,6 +41,8 @@ public static class Program
         round.Manager.SpawnScrapInLevel();
         round.Manager.SpawnSyncedProps();
         round.Land();
+        // Without LethalLevelLoader the game keeps its own interiors, and he doesn't come.
+        if (round.Manager.dungeonGenerator.Generator.DungeonFlow != TalnedexAssets.InteriorFlow) return;
         for (float waited = 0f; waited < 300f && UnityEngine.Object.FindObjectOfType<TalnedexGPTAI>() == null; waited += 0.1f)
             Engine.Step(0.1f);
     }

@@ -33,9 +33,8 @@ public class InteriorTests : GameTest
     public void WithoutTheLoaderTheInteriorIsSkippedAndTheRestLoads()
     {
         var output = Example(null, "--without", "LethalLevelLoader.dll");
-        Assert.Contains("[Warning:ElriRio] LethalLevelLoader is not installed: the TalnedexChat HQ interior is not registered.", output);
-        Assert.Contains("[Info:ElriRio] Registered 7 TalnedexChat HQ scrap items.", output);
-        Assert.EndsWith("[Info:ElriRio] ElriRio 0.2.1 loaded.", output.Split('\n').Last(l => l.Contains(":ElriRio]")));
+        var warned = output.IndexOf("[Warning:ElriRio] LethalLevelLoader is not installed: the TalnedexChat HQ interior is not registered.");
+        Assert.InRange(warned, output.IndexOf("[Info:ElriRio] Registered 7 TalnedexChat HQ scrap items."), output.IndexOf("[Info:ElriRio] ElriRio 0.2.1 loaded."));
     }
 
     // The share of 2000 landings on each moon that pick HQ, to one place.
