@@ -104,7 +104,8 @@ public class EnemyAI : NetworkBehaviour
             stunNormalizedTimer = Mathf.Max(0f, stunNormalizedTimer - Time.deltaTime / (enemyType != null ? enemyType.stunTimeMultiplier : 1f));
         if (!IsOwner) return;
         nextIntervalIn -= Time.deltaTime;
-        if (nextIntervalIn > 0f) return;
+        // The small margin keeps float rounding of the steps from costing a whole extra frame.
+        if (nextIntervalIn > 0.001f) return;
         nextIntervalIn = AIIntervalTime;
         DoAIInterval();
     }
