@@ -23,6 +23,8 @@ public abstract class GameTest : IDisposable
         // TalnedexGPT's arrival fits in a test.
         Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(Root, "BepInEx", "config", "talnedex.elririo.cfg"), "[TalnedexGPT]\nArrivesAfterSeconds = 2\n");
+        // Voice lines dropped in the plugin folder before the load (job 8).
+        ThemeAndVoiceTests.WriteVoiceLines(Path.Combine(Root, "BepInEx", "plugins", "ElriRio"));
         Host.Start(Root);
     }
 
