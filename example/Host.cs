@@ -21,8 +21,9 @@ public static class Host
     };
 
     /// <summary>
-    /// Lays out the game's folders under root, puts the built plugins (all but those named in
-    /// without) in the plugin folder, starts the network host and runs the chainloader.
+    /// Lays out the game's folders under root, puts the built plugins and their files (all but
+    /// those named in without) in the plugin folder, starts the network host and runs the
+    /// chainloader.
     /// </summary>
     public static void Start(string root, params string[] without)
     {
@@ -31,7 +32,7 @@ public static class Host
         {
             var folder = Path.Combine(BepInEx.Paths.PluginPath, Path.GetFileNameWithoutExtension(files[0]));
             Directory.CreateDirectory(folder);
-            foreach (var file in files) File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(folder, file), true);
+            foreach (var file in files.Where(f => !without.Contains(f))) File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(folder, file), true);
         }
         var network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         UnityEngine.Object.DontDestroyOnLoad(network.gameObject);

@@ -7,9 +7,9 @@ using UnityEngine;
 namespace ElriRio.Example;
 
 /// <summary>
-/// The start: `example [--root folder] [--without Plugin.dll]...`. The game's folders go under
-/// root (by default Game/ next to this program), and the plugins named after --without are left
-/// out of the plugin folder. It loads the plugins, then plays one short round at TalnedexChat HQ
+/// The start: `example [--root folder] [--without file]...`. The game's folders go under root (by
+/// default Game/ next to this program), and the plugins or files named after --without (such as
+/// LethalLib.dll or elririo_assets.bundle) are left out of the plugin folder. It loads the plugins, then plays one short round at TalnedexChat HQ
 /// on Experimentation.
 /// </summary>
 public static class Program

@@ -44,6 +44,18 @@ public class LoadTests : GameTest
     }
 
     [Fact]
+    public void WithoutTheBundleTheFallbacksAreUsedAndTheRestLoads()
+    {
+        var output = Example(null, "--without", "elririo_assets.bundle");
+        Assert.Contains("[Warning:ElriRio] No elririo_assets.bundle next to the DLL: TalnedexGPT uses the placeholder monitor.", output);
+        Assert.Contains("[Warning:ElriRio] Bundle has no model for scrap 'TalnedexMug': skipped.", output);
+        Assert.Contains("[Info:ElriRio] Registered 0 TalnedexChat HQ scrap items.", output);
+        Assert.Contains("[Warning:ElriRio] Bundle has no knight model: the Knight is skipped.", output);
+        Assert.Contains("[Warning:ElriRio] The asset bundle has no interior: TalnedexChat HQ is not registered.", output);
+        Assert.Contains("[Info:ElriRio] ElriRio 0.2.1 loaded.", output);
+    }
+
+    [Fact]
     public void ChainloaderRefusesThePluginWithoutLethalLib()
     {
         var output = Example(null, "--without", "LethalLib.dll");
