@@ -75,7 +75,7 @@ public static class Chainloader
                 UnityEngine.Object.DontDestroyOnLoad(manager);
             }
             Creating = info;
-            info.Instance = (BaseUnityPlugin)manager.AddComponent(info.Type);
+            manager.AddComponent(info.Type);
         }
         catch (Exception e)
         {

@@ -27,5 +27,4 @@ public class ManualLogSource(string sourceName)
     public void LogInfo(object data) => Logger.Write("Info", sourceName, data);
     public void LogWarning(object data) => Logger.Write("Warning", sourceName, data);
     public void LogError(object data) => Logger.Write("Error", sourceName, data);
-    public void LogMessage(object data) => Logger.Write("Message", sourceName, data);
 }

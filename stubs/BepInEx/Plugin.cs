@@ -43,7 +43,6 @@ public sealed class PluginInfo
 
     public BepInPlugin Metadata { get; }
     public string Location { get; }
-    public BaseUnityPlugin Instance { get; internal set; }
 }
 
 public static class Paths
@@ -61,7 +60,6 @@ public abstract class BaseUnityPlugin : MonoBehaviour
         // The chainloader's info knows where the DLL was found; a plugin made elsewhere describes itself.
         Info = Chainloader.Creating?.Type == GetType() ? Chainloader.Creating : new PluginInfo(GetType(), GetType().Assembly.Location);
         var metadata = Info.Metadata ?? throw new InvalidOperationException($"{GetType()} has no [BepInPlugin].");
-        Info.Instance = this;
         Logger = Logging.Logger.CreateLogSource(metadata.Name);
         Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
     }

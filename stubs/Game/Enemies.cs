@@ -65,9 +65,7 @@ public class EnemyAI : NetworkBehaviour
     public float syncMovementSpeed = 0.22f;
     public float updatePositionThreshold = 1f;
     public EnemyBehaviourState[] enemyBehaviourStates = new EnemyBehaviourState[0];
-    public EnemyBehaviourState currentBehaviourState;
     public int currentBehaviourStateIndex;
-    public int previousBehaviourStateIndex;
     public bool isEnemyDead;
     public int enemyHP = 3;
     public bool isOutside;
@@ -132,9 +130,7 @@ public class EnemyAI : NetworkBehaviour
 
     public void SwitchToBehaviourStateOnLocalClient(int stateIndex)
     {
-        previousBehaviourStateIndex = currentBehaviourStateIndex;
         currentBehaviourStateIndex = stateIndex;
-        currentBehaviourState = enemyBehaviourStates[stateIndex];
     }
 
     public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false)

@@ -6,28 +6,23 @@ namespace UnityEngine.AI;
 
 public enum ObstacleAvoidanceType
 {
-    NoObstacleAvoidance = 0,
     LowQualityObstacleAvoidance = 1,
 }
 
 public enum NavMeshObstacleShape
 {
-    Capsule = 0,
     Box = 1,
 }
 
 public enum NavMeshPathStatus
 {
     PathComplete = 0,
-    PathPartial = 1,
     PathInvalid = 2,
 }
 
 public struct NavMeshHit
 {
     public Vector3 position;
-    public float distance;
-    public bool hit;
 }
 
 public class NavMeshPath
@@ -75,7 +70,7 @@ public static class NavMesh
                 float angle = i * Mathf.PI / 8f;
                 var at = floor + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * ring;
                 if (!Standable(at, solids)) continue;
-                hit = new NavMeshHit { position = at, distance = Vector3.Distance(sourcePosition, at), hit = true };
+                hit = new NavMeshHit { position = at };
                 return true;
             }
         }
@@ -108,16 +103,6 @@ public class NavMeshAgent : Behaviour
     private Vector3 target;
     private bool moving;
 
-    public Vector3 destination
-    {
-        get => moving ? target : transform.position;
-        set => SetDestination(value);
-    }
-
-    public bool hasPath => moving;
-
-    public float remainingDistance => moving ? Vector3.Distance(Flat(transform.position), Flat(target)) : 0f;
-
     public bool SetDestination(Vector3 target)
     {
         if (!NavMesh.SamplePosition(target, out var hit, 2f, NavMesh.AllAreas)) return false;
@@ -126,17 +111,8 @@ public class NavMeshAgent : Behaviour
         return true;
     }
 
-    public bool Warp(Vector3 newPosition)
-    {
-        transform.position = newPosition;
-        moving = false;
-        return true;
-    }
-
     public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) =>
         NavMesh.CalculatePath(transform.position, targetPosition, NavMesh.AllAreas, path);
-
-    private static Vector3 Flat(Vector3 v) => new(v.x, 0f, v.z);
 
     // Walks straight toward the destination at its speed, facing the way it goes.
     private void Update()

@@ -14,8 +14,7 @@ public enum AudioType
 
 public enum AudioRolloffMode
 {
-    Logarithmic,
-    Linear
+    Linear = 1
 }
 
 public class AudioClip : Object
@@ -51,14 +50,6 @@ public class AudioClip : Object
         if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
         int start = offsetSamples * channels;
         Array.Copy(data, 0, this.data, start, Math.Min(data.Length, this.data.Length - start));
-        return true;
-    }
-
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-        int start = offsetSamples * channels;
-        Array.Copy(this.data, start, data, 0, Math.Min(data.Length, this.data.Length - start));
         return true;
     }
 }

@@ -51,8 +51,6 @@ public class Object
 
     public override int GetHashCode() => base.GetHashCode();
 
-    public override string ToString() => name;
-
     public static void DontDestroyOnLoad(Object target) => target.persistent = true;
 
     // The engine destroys at the end of the frame.
@@ -79,8 +77,6 @@ public class Object
     }
 
     public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-
-    public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
@@ -212,10 +208,6 @@ public sealed class GameObject : Object
 
     public Transform transform { get; private set; }
 
-    public GameObject() : this("New Game Object")
-    {
-    }
-
     public GameObject(string name, params Type[] components)
     {
         this.name = name;
@@ -234,8 +226,6 @@ public sealed class GameObject : Object
         return asset;
     }
 
-    public GameObject gameObject => this;
-
     public bool activeSelf => active;
 
     public bool activeInHierarchy =>
@@ -248,8 +238,6 @@ public sealed class GameObject : Object
         active = value;
         if (was != activeInHierarchy) Engine.Activate(this, !was);
     }
-
-    public bool CompareTag(string tag) => this.tag == tag;
 
     public static GameObject CreatePrimitive(PrimitiveType type)
     {
@@ -339,12 +327,6 @@ public class Component : Object
         set => gameObject.name = value;
     }
 
-    public string tag
-    {
-        get => gameObject.tag;
-        set => gameObject.tag = value;
-    }
-
     public bool CompareTag(string tag) => gameObject.tag == tag;
 
     public T GetComponent<T>() => gameObject.GetComponent<T>();
@@ -394,13 +376,7 @@ public class Transform : Component, IEnumerable
     public Quaternion localRotation = Quaternion.identity;
     public Vector3 localScale = Vector3.one;
 
-    public Transform parent
-    {
-        get => parentTransform;
-        set => SetParent(value, true);
-    }
-
-    public int childCount => children.Count;
+    public Transform parent => parentTransform;
 
     public Transform GetChild(int index) => children[index];
 
@@ -461,11 +437,7 @@ public class Transform : Component, IEnumerable
         set => rotation = Quaternion.Euler(value);
     }
 
-    public Vector3 localEulerAngles
-    {
-        get => localRotation.eulerAngles;
-        set => localRotation = Quaternion.Euler(value);
-    }
+    public Vector3 localEulerAngles => localRotation.eulerAngles;
 
     public Vector3 lossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
 
@@ -501,7 +473,5 @@ public class RectTransform : Transform
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine("[Info:Unity] " + message);
-
     public static void LogException(Exception exception) => Console.WriteLine("[Error:Unity] " + exception);
 }

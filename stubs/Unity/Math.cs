@@ -1,36 +1,19 @@
 // Stand-in for Unity's math types (vectors, quaternions, matrices, bounds, Mathf, Color, Random).
 using System;
-using System.Linq;
 using SN = System.Numerics;
 
 namespace UnityEngine;
 
-// As in Unity, == on vectors, quaternions and colors has a tolerance; Equals is exact (consistent with GetHashCode).
+// As in Unity, == on vectors has a tolerance; Equals is exact (consistent with GetHashCode).
 
 public struct Vector2
 {
-    public float x, y;
-
     public Vector2(float x, float y)
     {
-        (this.x, this.y) = (x, y);
     }
 
     public static Vector2 zero => new Vector2(0f, 0f);
     public static Vector2 one => new Vector2(1f, 1f);
-
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-
-    public static bool operator ==(Vector2 a, Vector2 b) => new Vector3(a.x - b.x, a.y - b.y).sqrMagnitude < 1e-10f;
-
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-
-    public override bool Equals(object obj) => obj is Vector2 o && x.Equals(o.x) && y.Equals(o.y);
-    public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2})");
 }
 
 public struct Vector3
@@ -42,10 +25,6 @@ public struct Vector3
         (this.x, this.y, this.z) = (x, y, z);
     }
 
-    public Vector3(float x, float y) : this(x, y, 0f)
-    {
-    }
-
     public static Vector3 zero => new Vector3(0f, 0f, 0f);
     public static Vector3 one => new Vector3(1f, 1f, 1f);
     public static Vector3 up => new Vector3(0f, 1f, 0f);
@@ -53,7 +32,6 @@ public struct Vector3
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
     public static Vector3 back => new Vector3(0f, 0f, -1f);
     public static Vector3 right => new Vector3(1f, 0f, 0f);
-    public static Vector3 left => new Vector3(-1f, 0f, 0f);
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
@@ -61,7 +39,6 @@ public struct Vector3
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
@@ -166,7 +143,6 @@ public struct Quaternion
             }
             return new Vector3(Wrap360(ex * Mathf.Rad2Deg), Wrap360(ey * Mathf.Rad2Deg), Wrap360(ez * Mathf.Rad2Deg));
         }
-        set => this = Euler(value);
     }
 
     private static float Wrap360(float a)
@@ -242,12 +218,6 @@ public struct Quaternion
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-        return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-
     // a * b applies b first, then a.
     public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
@@ -261,13 +231,6 @@ public struct Quaternion
         Vector3 t = 2f * Vector3.Cross(u, v);
         return v + q.w * t + Vector3.Cross(u, t);
     }
-
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-    public override bool Equals(object obj) => obj is Quaternion o && x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-    public override string ToString() => FormattableString.Invariant($"({x:F5}, {y:F5}, {z:F5}, {w:F5})");
 }
 
 // mRowCol; column vectors (M * v), translation in m03, m13, m23.
@@ -277,8 +240,6 @@ public struct Matrix4x4
     public float m10, m11, m12, m13;
     public float m20, m21, m22, m23;
     public float m30, m31, m32, m33;
-
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
     {
@@ -313,13 +274,6 @@ public struct Matrix4x4
         m00 * v.x + m01 * v.y + m02 * v.z + m03,
         m10 * v.x + m11 * v.y + m12 * v.z + m13,
         m20 * v.x + m21 * v.y + m22 * v.z + m23);
-
-    public Vector3 MultiplyPoint(Vector3 v) => MultiplyPoint3x4(v) / (m30 * v.x + m31 * v.y + m32 * v.z + m33);
-
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 }
 
 public struct Bounds
@@ -332,9 +286,9 @@ public struct Bounds
         m_Extents = size * 0.5f;
     }
 
-    public Vector3 center { get => m_Center; set => m_Center = value; }
-    public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
+    public Vector3 center => m_Center;
+    public Vector3 size => m_Extents * 2f;
+    public Vector3 extents => m_Extents;
     public Vector3 min => m_Center - m_Extents;
     public Vector3 max => m_Center + m_Extents;
 
@@ -344,52 +298,30 @@ public struct Bounds
         m_Center = min + m_Extents;
     }
 
-    public void Expand(float amount) => m_Extents += new Vector3(amount, amount, amount) * 0.5f;
     public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
 
     public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 
-    public void Encapsulate(Bounds b)
-    {
-        Encapsulate(b.min);
-        Encapsulate(b.max);
-    }
-
-    public bool Contains(Vector3 p) =>
-        p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-
     public bool Intersects(Bounds b) =>
         min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
-
-    public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
 }
 
 public static class Mathf
 {
     public const float PI = MathF.PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float Epsilon = float.Epsilon;
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
 
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
-    public static float Tan(float f) => MathF.Tan(f);
     public static float Asin(float f) => MathF.Asin(f);
-    public static float Acos(float f) => MathF.Acos(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int v) => Math.Abs(v);
     public static float Exp(float p) => MathF.Exp(p);
     public static float Pow(float f, float p) => MathF.Pow(f, p);
-    public static float Log(float f) => MathF.Log(f);
-    public static float Log(float f, float p) => MathF.Log(f, p);
     public static float Floor(float f) => MathF.Floor(f);
-    public static float Ceil(float f) => MathF.Ceiling(f);
     public static float Round(float f) => MathF.Round(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
@@ -398,14 +330,9 @@ public static class Mathf
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
 
-    public static float Min(params float[] values) => values.Length == 0 ? 0f : values.Min();
-    public static float Max(params float[] values) => values.Length == 0 ? 0f : values.Max();
-
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-    public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
     public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
 
     public static float MoveTowards(float current, float target, float maxDelta) =>
@@ -428,22 +355,6 @@ public static class Mathf
         float d = Repeat(target - current, 360f);
         return d > 180f ? d - 360f : d;
     }
-
-    public static float MoveTowardsAngle(float current, float target, float maxDelta)
-    {
-        float d = DeltaAngle(current, target);
-        if (-maxDelta < d && d < maxDelta)
-        {
-            return target;
-        }
-        return MoveTowards(current, current + d, maxDelta);
-    }
-
-    public static float PingPong(float t, float length)
-    {
-        t = Repeat(t, length * 2f);
-        return length - Abs(t - length);
-    }
 }
 
 public struct Color
@@ -463,27 +374,15 @@ public struct Color
     public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
     public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
-    public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f); // Unity's documented yellow
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
 
     public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
     public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float f) => new Color(x.r * f, x.g * f, x.b * f, x.a * f);
-    public static Color operator *(float f, Color x) => x * f;
 
     public static Color Lerp(Color x, Color y, float t) => x + (y - x) * Mathf.Clamp01(t);
 
-    public static bool operator ==(Color x, Color y) =>
-        MathF.Abs(x.r - y.r) < 1e-5f && MathF.Abs(x.g - y.g) < 1e-5f && MathF.Abs(x.b - y.b) < 1e-5f && MathF.Abs(x.a - y.a) < 1e-5f;
-
-    public static bool operator !=(Color x, Color y) => !(x == y);
-
     public override bool Equals(object obj) => obj is Color o && r.Equals(o.r) && g.Equals(o.g) && b.Equals(o.b) && a.Equals(o.a);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-    public override string ToString() => FormattableString.Invariant($"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})");
 }
 
 public static class Random

@@ -103,7 +103,6 @@ public struct NetworkObjectReference
 
 public enum __RpcExecStage
 {
-    None = 0,
     Send = 1,
     Execute = 2,
 }
@@ -123,7 +122,6 @@ public struct ClientRpcParams
 public enum RpcDelivery
 {
     Reliable = 0,
-    Unreliable = 1,
 }
 
 [AttributeUsage(AttributeTargets.Method)]
@@ -195,10 +193,6 @@ public abstract class NetworkBehaviour : MonoBehaviour
     public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
 
     public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-
-    public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-
-    public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
 
     public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
 

@@ -15,7 +15,6 @@ public class UnityWebRequest : IDisposable
         InProgress,
         Success,
         ConnectionError,
-        ProtocolError,
         DataProcessingError
     }
 
@@ -37,7 +36,7 @@ public class UnityWebRequest : IDisposable
     public UnityWebRequestAsyncOperation SendWebRequest()
     {
         if (result == Result.InProgress) Run();
-        return new UnityWebRequestAsyncOperation(this) { isDone = true };
+        return new UnityWebRequestAsyncOperation { isDone = true };
     }
 
     private void Run()
@@ -81,9 +80,6 @@ public class UnityWebRequest : IDisposable
 
 public class UnityWebRequestAsyncOperation : AsyncOperation
 {
-    public UnityWebRequest webRequest { get; }
-
-    internal UnityWebRequestAsyncOperation(UnityWebRequest request) => webRequest = request;
 }
 
 public static class UnityWebRequestMultimedia

@@ -31,7 +31,6 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly Dictionary<string, object> values = new();
         public Shader shader;
         public Color color = Color.white;
         public Texture mainTexture;
@@ -46,18 +45,21 @@ namespace UnityEngine
             mainTexture = source.mainTexture;
             renderQueue = source.renderQueue;
             name = source.name;
-            values = new Dictionary<string, object>(source.values);
         }
 
         public bool HasProperty(string property) => shader != null && shader.properties.Contains(property);
 
-        public void SetColor(string property, Color value) => values[property] = value;
+        public void SetColor(string property, Color value)
+        {
+        }
 
-        public void SetTexture(string property, Texture value) => values[property] = value;
+        public void SetTexture(string property, Texture value)
+        {
+        }
 
-        public void SetFloat(string property, float value) => values[property] = value;
-
-        public Color GetColor(string property) => values.TryGetValue(property, out var value) ? (Color)value : default;
+        public void SetFloat(string property, float value)
+        {
+        }
     }
 
     public class Sprite : Object
@@ -115,7 +117,6 @@ namespace UnityEngine
                 ownMaterial = true;
                 return sharedMaterial;
             }
-            set => sharedMaterial = value;
         }
 
         protected virtual Mesh DrawnMesh => GetComponent<MeshFilter>()?.sharedMesh;
@@ -171,32 +172,24 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        private readonly Dictionary<string, object> parameters = new();
         public float speed = 1f;
 
-        public void SetBool(string name, bool value) => parameters[name] = value;
+        public void SetBool(string name, bool value)
+        {
+        }
 
-        public void SetFloat(string name, float value) => parameters[name] = value;
+        public void SetFloat(string name, float value)
+        {
+        }
 
-        public void SetTrigger(string name) => parameters[name] = true;
-
-        public bool GetBool(string name) => parameters.TryGetValue(name, out var value) && value is true;
+        public void SetTrigger(string name)
+        {
+        }
     }
 
     public class AnimationCurve
     {
-        private readonly float start, end, value;
-
-        private AnimationCurve(float start, float end, float value)
-        {
-            this.start = start;
-            this.end = end;
-            this.value = value;
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new(timeStart, timeEnd, value);
-
-        public float Evaluate(float time) => value;
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new();
     }
 
     public enum RenderMode

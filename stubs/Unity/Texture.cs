@@ -11,8 +11,7 @@ public enum TextureFormat
 
 public enum TextureWrapMode
 {
-    Repeat,
-    Clamp
+    Repeat
 }
 
 public class Texture : Object

@@ -18,7 +18,6 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize = 0,
             ScaleWithScreenSize = 1,
         }
 
@@ -36,8 +35,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> listeners = new();
 
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
 
         public void Invoke(T0 arg0)
         {
