@@ -31,6 +31,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
+        private readonly Dictionary<string, object> values = new();
         public Shader shader;
         public Color color = Color.white;
         public Texture mainTexture;
@@ -45,21 +46,16 @@ namespace UnityEngine
             mainTexture = source.mainTexture;
             renderQueue = source.renderQueue;
             name = source.name;
+            values = new Dictionary<string, object>(source.values);
         }
 
         public bool HasProperty(string property) => shader != null && shader.properties.Contains(property);
 
-        public void SetColor(string property, Color value)
-        {
-        }
+        public void SetColor(string property, Color value) => values[property] = value;
 
-        public void SetTexture(string property, Texture value)
-        {
-        }
+        public void SetTexture(string property, Texture value) => values[property] = value;
 
-        public void SetFloat(string property, float value)
-        {
-        }
+        public void SetFloat(string property, float value) => values[property] = value;
     }
 
     public class Sprite : Object
@@ -172,21 +168,17 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
+        private readonly Dictionary<string, object> parameters = new();
         public float speed = 1f;
 
-        public void SetBool(string name, bool value)
-        {
-        }
+        public void SetBool(string name, bool value) => parameters[name] = value;
 
-        public void SetFloat(string name, float value)
-        {
-        }
+        public void SetFloat(string name, float value) => parameters[name] = value;
 
-        public void SetTrigger(string name)
-        {
-        }
+        public void SetTrigger(string name) => parameters[name] = true;
     }
 
+    // Nothing here evaluates the game's curves, so a curve is only a value to hand on.
     public class AnimationCurve
     {
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new();
