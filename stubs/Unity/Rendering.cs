@@ -56,8 +56,6 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => values[property] = value;
 
         public void SetFloat(string property, float value) => values[property] = value;
-
-        public Color GetColor(string property) => values.TryGetValue(property, out var value) ? (Color)value : default;
     }
 
     public class Sprite : Object
@@ -115,7 +113,6 @@ namespace UnityEngine
                 ownMaterial = true;
                 return sharedMaterial;
             }
-            set => sharedMaterial = value;
         }
 
         protected virtual Mesh DrawnMesh => GetComponent<MeshFilter>()?.sharedMesh;
@@ -179,24 +176,12 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => parameters[name] = value;
 
         public void SetTrigger(string name) => parameters[name] = true;
-
-        public bool GetBool(string name) => parameters.TryGetValue(name, out var value) && value is true;
     }
 
+    // Nothing here evaluates the game's curves, so a curve is only a value to hand on.
     public class AnimationCurve
     {
-        private readonly float start, end, value;
-
-        private AnimationCurve(float start, float end, float value)
-        {
-            this.start = start;
-            this.end = end;
-            this.value = value;
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new(timeStart, timeEnd, value);
-
-        public float Evaluate(float time) => value;
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new();
     }
 
     public enum RenderMode
