@@ -32,9 +32,6 @@ public class AudioClip : Object
 
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
     {
-        if (lengthSamples <= 0) throw new ArgumentException("Length of the clip must be positive.", nameof(lengthSamples));
-        if (channels <= 0) throw new ArgumentException("Number of channels must be positive.", nameof(channels));
-        if (frequency <= 0) throw new ArgumentException("Frequency must be positive.", nameof(frequency));
         return new AudioClip
         {
             name = name ?? "",

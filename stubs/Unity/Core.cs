@@ -455,6 +455,17 @@ public class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
 
+    // The world-space box that holds a box given in this transform's space, turned and scaled.
+    internal Bounds BoxToWorld(Vector3 center, Vector3 extents)
+    {
+        var matrix = localToWorldMatrix;
+        var world = new Bounds(matrix.MultiplyPoint3x4(center), Vector3.zero);
+        for (int i = 0; i < 8; i++)
+            world.Encapsulate(matrix.MultiplyPoint3x4(center + Vector3.Scale(extents,
+                new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+        return world;
+    }
+
     public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
 
     public Vector3 TransformDirection(Vector3 direction) => rotation * direction;

@@ -60,7 +60,7 @@ public static class Engine
         Time.frameCount++;
         Time.deltaTime = seconds;
         Time.time += seconds;
-        var running = ActiveBehaviours();
+        var running = Object.FindObjectsOfType<Behaviour>().Where(b => b.enabled).ToList();
         foreach (var behaviour in running.Where(b => !b.started))
         {
             behaviour.started = true;
@@ -86,21 +86,6 @@ public static class Engine
     {
         foreach (var root in roots.ToArray())
             if (!root.persistent) DestroyNow(root);
-    }
-
-    private static List<Behaviour> ActiveBehaviours()
-    {
-        var found = new List<Behaviour>();
-        foreach (var root in roots.ToArray())
-            if (root.activeInHierarchy) Gather(root, found);
-        return found;
-    }
-
-    private static void Gather(GameObject go, List<Behaviour> found)
-    {
-        found.AddRange(go.components.OfType<Behaviour>().Where(b => b.enabled));
-        foreach (var child in go.transform.children)
-            if (child.gameObject.activeSelf) Gather(child.gameObject, found);
     }
 
     // Messages are found by name, private ones and those of base classes included.

@@ -23,19 +23,7 @@ public class BoxCollider : Collider
 
     internal bool Live => enabled && !destroyed && gameObject.activeInHierarchy;
 
-    // The world-space box that holds this collider, turned and scaled as its transform is.
-    internal Bounds WorldBounds
-    {
-        get
-        {
-            var matrix = transform.localToWorldMatrix;
-            var world = new Bounds(matrix.MultiplyPoint3x4(center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                world.Encapsulate(matrix.MultiplyPoint3x4(center + Vector3.Scale(size * 0.5f,
-                    new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-            return world;
-        }
-    }
+    internal Bounds WorldBounds => transform.BoxToWorld(center, size * 0.5f);
 
     internal bool Crosses(Vector3 a, Vector3 b) => Crosses(transform, center, size, a, b);
 

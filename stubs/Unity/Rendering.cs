@@ -124,12 +124,7 @@ namespace UnityEngine
             {
                 var mesh = DrawnMesh;
                 if (mesh == null) return new Bounds(transform.position, Vector3.zero);
-                var local = mesh.bounds;
-                var world = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    world.Encapsulate(transform.TransformPoint(local.center + Vector3.Scale(local.extents,
-                        new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return world;
+                return transform.BoxToWorld(mesh.bounds.center, mesh.bounds.extents);
             }
         }
     }

@@ -30,7 +30,6 @@ public class Texture2D : Texture
 
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     {
-        if (width < 0 || height < 0) throw new ArgumentException("Texture size must not be negative.");
         SetPixels(width, height, new byte[width * height * 4]);
     }
 
@@ -41,9 +40,6 @@ public class Texture2D : Texture
 
     public Color GetPixel(int x, int y)
     {
-        if (width == 0 || height == 0) return default;
-        x = wrapMode == TextureWrapMode.Repeat ? (x % width + width) % width : Math.Clamp(x, 0, width - 1);
-        y = wrapMode == TextureWrapMode.Repeat ? (y % height + height) % height : Math.Clamp(y, 0, height - 1);
         int i = (y * width + x) * 4;
         return new Color(pixels[i] / 255f, pixels[i + 1] / 255f, pixels[i + 2] / 255f, pixels[i + 3] / 255f);
     }
