@@ -102,8 +102,7 @@ public static class Engine
         if (method == null || target.destroyed) return false;
         try
         {
-            var result = method.Invoke(target, args);
-            if (result is IEnumerator routine && target is MonoBehaviour host) StartCoroutine(host, routine);
+            method.Invoke(target, args);
         }
         catch (TargetInvocationException e)
         {
