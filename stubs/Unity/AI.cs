@@ -35,6 +35,7 @@ public static class NavMesh
 {
     public const int AllAreas = -1;
     private const float AgentHeight = 1.8f;
+    private const float AgentRadius = 0.3f;
 
     // The game's walls, floors' furniture and carving obstacles cut the floor; players, enemies
     // and items don't.
@@ -77,17 +78,63 @@ public static class NavMesh
         return false;
     }
 
-    // The straight line along the floor, complete unless a solid box stands in the way.
+    // The shortest walk along the floor: the straight line where nothing blocks it, else a bent
+    // route through the corners of the solid boxes' footprints, widened by an agent's radius so
+    // the route keeps clear of them. Complete where such a walk exists.
     public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
     {
         var solids = Solids();
         Vector3 from = new(sourcePosition.x, 0f, sourcePosition.z), to = new(targetPosition.x, 0f, targetPosition.z);
-        bool open = Standable(from, solids) && Standable(to, solids)
-            && !Blocked(from + Vector3.up * 0.1f, to + Vector3.up * 0.1f, solids)
-            && !Blocked(from + Vector3.up * 1f, to + Vector3.up * 1f, solids);
-        path.corners = open ? new[] { from, to } : new Vector3[0];
-        path.status = open ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
-        return open;
+        var corners = Standable(from, solids) && Standable(to, solids) ? Walk(from, to, solids) : null;
+        path.corners = corners ?? new Vector3[0];
+        path.status = corners != null ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
+        return corners != null;
+    }
+
+    // A step is open when neither the feet nor the body meet a solid box on the way.
+    private static bool Open(Vector3 a, Vector3 b, List<(Transform transform, Vector3 center, Vector3 size)> solids) =>
+        !Blocked(a + Vector3.up * 0.1f, b + Vector3.up * 0.1f, solids) && !Blocked(a + Vector3.up * 1f, b + Vector3.up * 1f, solids);
+
+    // Dijkstra's search over the open steps between the two ends and the free footprint corners;
+    // null when the target can't be reached.
+    private static Vector3[] Walk(Vector3 from, Vector3 to, List<(Transform transform, Vector3 center, Vector3 size)> solids)
+    {
+        if (Open(from, to, solids)) return new[] { from, to };
+        var points = new List<Vector3> { from, to };
+        foreach (var (transform, center, size) in solids)
+        {
+            var scale = transform.lossyScale;
+            var reach = new Vector3(size.x * 0.5f + AgentRadius / Mathf.Abs(scale.x), 0f, size.z * 0.5f + AgentRadius / Mathf.Abs(scale.z));
+            for (int i = 0; i < 4; i++)
+            {
+                var corner = transform.TransformPoint(center + new Vector3((i & 1) == 0 ? reach.x : -reach.x, 0f, (i & 2) == 0 ? reach.z : -reach.z));
+                corner.y = 0f;
+                if (Standable(corner, solids)) points.Add(corner);
+            }
+        }
+        var distance = points.Select(_ => float.MaxValue).ToArray();
+        var previous = new int[points.Count];
+        var done = new bool[points.Count];
+        distance[0] = 0f;
+        for (int next = 0; next != 1;)
+        {
+            done[next] = true;
+            for (int i = 1; i < points.Count; i++)
+            {
+                float through = distance[next] + Vector3.Distance(points[next], points[i]);
+                if (done[i] || through >= distance[i] || !Open(points[next], points[i], solids)) continue;
+                distance[i] = through;
+                previous[i] = next;
+            }
+            next = -1;
+            for (int i = 1; i < points.Count; i++)
+                if (!done[i] && distance[i] < float.MaxValue && (next < 0 || distance[i] < distance[next])) next = i;
+            if (next < 0) return null;
+        }
+        var route = new List<Vector3>();
+        for (int at = 1; at != 0; at = previous[at]) route.Insert(0, points[at]);
+        route.Insert(0, from);
+        return route.ToArray();
     }
 }
 

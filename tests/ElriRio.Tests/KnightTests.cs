@@ -27,6 +27,7 @@ public class KnightTests : GameTest
         Plugin.KnightWakeDistance.Value = Plugin.KnightWakeDistance.DefaultValue;
         Plugin.KnightMovesPerHunt.Value = Plugin.KnightMovesPerHunt.DefaultValue;
         Plugin.KnightStunSeconds.Value = Plugin.KnightStunSeconds.DefaultValue;
+        Plugin.KnightStepDistance.Value = Plugin.KnightStepDistance.DefaultValue;
         base.Dispose();
     }
 
@@ -90,6 +91,23 @@ public class KnightTests : GameTest
     }
 
     [Fact]
+    public void KnightFollowsAWalkerOutThroughTheDoorway()
+    {
+        // The doorway in the west wall at x = 24 is the way out; landings are ranked by the walk
+        // around the walls, not the straight line.
+        Plugin.KnightWakeDistance.Value = 8f;
+        Plugin.KnightStepDistance.Value = 4f;
+        Board(new Vector3(26f, 0f, -4f));
+        Walk(P0, new Vector3(26f, 0f, 0f));
+        Assert.Equal(KnightAI.StateHunt, knight.currentBehaviourStateIndex);
+        var start = At;
+        var heading = new Vector3(8f, 0f, 0f);
+        Walk(P0, heading, until: () => At != start);
+        Engine.Run(0.1f);
+        Assert.True(Vector3.Distance(At, heading) < Vector3.Distance(start, heading), $"{start} -> {At}");
+    }
+
+    [Fact]
     public void KnightWakesOnlyOnWalkingInItsHomeOrInSightWithinWakeDistance()
     {
         Board(new Vector3(26f, 0f, -5f));
@@ -141,11 +159,13 @@ public class KnightTests : GameTest
         Walk(P0, new Vector3(26f, 0f, 5f));
         Walk(P0, new Vector3(14f, 0f, 5f), until: () => Voice.EndsWith("GiveUp"));
         Assert.Equal(("KnightCheck,KnightTick,KnightTick,KnightGiveUp", KnightAI.StateStatue), (Voice, knight.currentBehaviourStateIndex));
-        // Pacing beside it in the hall wakes it only 15 s after it gave up.
+        // It followed the walker out over the hall's corner; pacing beside it there, in its
+        // sight, wakes it only 15 s after it gave up.
         var gaveUp = Time.time;
-        P0.transform.position = new Vector3(26f, 0f, 0f);
+        var beside = At + new Vector3(-3f, 0f, 0f);
+        P0.transform.position = beside;
         for (var i = 0; i < 30 && knight.targetPlayer == null; i++)
-            Walk(P0, new Vector3(26f, 0f, i % 2 * 3f), until: () => knight.targetPlayer != null);
+            Walk(P0, beside + new Vector3(0f, 0f, i % 2 * 3f), until: () => knight.targetPlayer != null);
         Assert.InRange(Time.time - gaveUp, 15f, 15.3f);
     }
 
