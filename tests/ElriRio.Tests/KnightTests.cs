@@ -102,8 +102,7 @@ public class KnightTests : GameTest
         Assert.Equal(KnightAI.StateHunt, knight.currentBehaviourStateIndex);
         var start = At;
         var heading = new Vector3(8f, 0f, 0f);
-        Walk(P0, heading, until: () => At != start);
-        Engine.Run(0.1f);
+        Walk(P0, heading, until: () => At != start); // the body lands at once
         Assert.True(Vector3.Distance(At, heading) < Vector3.Distance(start, heading), $"{start} -> {At}");
     }
 
