@@ -122,7 +122,15 @@ public class DealerView : MonoBehaviour
         // is on it, so repeated updates do not queue empty sweeps.
         if (phase == 0 || player.Count == 0)
         {
-            if (playerShown.Count > 0 || dealerShown.Count > 0) Enqueue(Sweep());
+            // The shown counts are cleared now, not when the sweep plays, so a hand that arrives
+            // while the sweep still waits in the queue is dealt from index 0 after it.
+            if (playerShown.Count > 0 || dealerShown.Count > 0)
+            {
+                dealerShown.Clear();
+                playerShown.Clear();
+                holeDown = false;
+                Enqueue(Sweep());
+            }
             return;
         }
 
@@ -292,7 +300,7 @@ public class DealerView : MonoBehaviour
     private IEnumerator Labels(string playerName, List<int> player, List<int> dealer, bool holeHidden)
     {
         int total = DealerTable.Total(player);
-        playerLabel.text = $"<color=#7CF0B4>{playerName}</color>\n<b>{total}{(total > 21 ? " <color=#FF5A5A>BUST</color>" : "")}</b>";
+        playerLabel.text = $"<color=#7CF0B4><noparse>{playerName}</noparse></color>\n<b>{total}{(total > 21 ? " <color=#FF5A5A>BUST</color>" : "")}</b>";
         // A hidden hole shows "?" rather than a partial total that would give the card away.
         dealerLabel.text = $"<color=#FF6A6A>DEALER</color>\n<b>{(holeHidden ? "?" : DealerTable.Total(dealer).ToString())}</b>";
         yield break;
@@ -651,15 +659,12 @@ public class DealerView : MonoBehaviour
 
     private IEnumerator Sweep()
     {
-        // The lists are cleared before the animation starts, so a Show arriving mid-sweep deals
-        // fresh cards from index 0. The old cards are kept here only to be swept.
+        // The card lists are cleared before the animation starts, so the next hand's deals, queued
+        // after this sweep, fill them afresh. The old cards are kept here only to be swept.
         var all = new List<Transform>(dealerCards);
         all.AddRange(playerCards);
         dealerCards.Clear();
         playerCards.Clear();
-        dealerShown.Clear();
-        playerShown.Clear();
-        holeDown = false;
         playerLabel.text = dealerLabel.text = "";
 
         // Start positions are captured once, so every frame lerps from where the card was and not

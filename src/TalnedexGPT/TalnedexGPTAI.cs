@@ -531,8 +531,13 @@ public class TalnedexGPTAI : EnemyAI
 		{
 			return true;
 		}
-		// A false result also cancels the roll and frees the player, so callers only need to stop.
+		// A false result also cancels the roll, frees the player and lets the owner roam again, so
+		// callers only need to stop.
 		CancelRoll();
+		if (IsOwner)
+		{
+			BackToRoaming();
+		}
 		return false;
 	}
 

@@ -175,6 +175,18 @@ public class DealerTests : GameTest
         Assert.False(Said("Walking away") || Said("Bust!"));
     }
 
+    [Fact]
+    public void ANewHandShownBeforeTheLastSweepHasStartedIsDealt()
+    {
+        // The hand, the free table and the next hand arrive while the first deal still plays.
+        Seat();
+        table.view.Show(DealerTable.PlayerTurn, "Ann", new List<int> { 0, 1 }, new List<int> { 2, 3 }, true, true);
+        table.view.Show(DealerTable.Idle, "", new List<int>(), new List<int>(), true, false);
+        table.view.Show(DealerTable.PlayerTurn, "Ann", new List<int> { 4, 5 }, new List<int> { 6, 7 }, true, true);
+        Engine.Run(7f, 0.05f);
+        Assert.Equal(new[] { (true, 4, true), (false, 6, true), (true, 5, true), (false, 7, false) }, Cards());
+    }
+
     /// <summary>A round with the table, and the local player at it holding scrap worth 50.</summary>
     private void Seat()
     {

@@ -201,6 +201,16 @@ public class TalnedexGPTTests : GameTest
         Assert.False(round.Local.isPlayerDead);
     }
 
+    [Fact]
+    public void APlayerWhoDiesOfSomethingElseMidRollLeavesHimFreeToRoam()
+    {
+        var ai = Spawn(609, new Vector3(0f, 0f, 6f), 0f);
+        Touch(ai, round.Local, RollFour);
+        Engine.Run(1f, 0.05f);
+        round.Local.KillPlayer(Vector3.zero, true, CauseOfDeath.Crushing);
+        Assert.True(RunUntil(() => ai.currentBehaviourStateIndex == TalnedexGPTAI.StateRoam, 4f));
+    }
+
     private TalnedexGPTAI Spawn(int mapSeed, Vector3 at, float yaw)
     {
         round = Round.Build(mapSeed);
