@@ -21,7 +21,7 @@ public class TalnedexGPTAI : EnemyAI
 
 	private const float RollSeconds = 3.2f;
 
-	private static readonly int[] UnluckyOrder = new int[5] { 4, 2, 6, 1, 3 };
+	private static readonly int[] UnluckyOrder = { 4, 2, 6, 1, 3 };
 
 	public Transform holdPoint;
 
@@ -75,20 +75,19 @@ public class TalnedexGPTAI : EnemyAI
 	{
 		// The map seed marks the day; when it changes, all grab counts start over. The dictionary
 		// is static, so every instance shares the counts, keyed by client id.
-		int num = ((StartOfRound.Instance != null) ? StartOfRound.Instance.randomMapSeed : 0);
-		if (num != dayKey)
+		int seed = StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0;
+		if (seed != dayKey)
 		{
-			dayKey = num;
+			dayKey = seed;
 			GrabsToday.Clear();
 		}
 	}
 
 	public override void Start()
 	{
-		Transform[] componentsInChildren = GetComponentsInChildren<Transform>(true);
-		foreach (Transform val in componentsInChildren)
+		foreach (Transform t in GetComponentsInChildren<Transform>(true))
 		{
-			val.gameObject.hideFlags = HideFlags.None;
+			t.gameObject.hideFlags = HideFlags.None;
 		}
 		base.Start();
 		enemyHP = Plugin.TalnedexGPTHealth.Value;
@@ -115,19 +114,19 @@ public class TalnedexGPTAI : EnemyAI
 		}
 		switch (currentBehaviourStateIndex)
 		{
-		case 0:
+		case StateRoam:
 		{
 			agent.speed = 2.5f;
 			agent.acceleration = 12f;
-			PlayerControllerB val = CheckLineOfSightForPlayer(60f, 20, 6);
-			if (val != null && CanTarget(val))
+			PlayerControllerB seen = CheckLineOfSightForPlayer(60f, 20, 6);
+			if (seen != null && CanTarget(seen))
 			{
 				StopSearch(roamSearch, true);
 				investigating = false;
 				aloneTimer = 0f;
 				lostSightTimer = 0f;
-				SetMovingTowardsTargetPlayer(val);
-				SwitchToBehaviourState(1);
+				SetMovingTowardsTargetPlayer(seen);
+				SwitchToBehaviourState(StateChase);
 				return;
 			}
 			if (investigating)
@@ -151,18 +150,18 @@ public class TalnedexGPTAI : EnemyAI
 				break;
 			}
 			aloneTimer = 0f;
-			Transform val2 = NodeNearClosestPlayer();
-			if (!(val2 != null))
+			Transform node = NodeNearClosestPlayer();
+			if (node == null)
 			{
 				// With no living player inside, it keeps roaming.
 				break;
 			}
 			investigating = false;
 			StopSearch(roamSearch, true);
-			StartSearch(val2.position, roamSearch);
+			StartSearch(node.position, roamSearch);
 			break;
 		}
-		case 1:
+		case StateChase:
 		{
 			agent.speed = Plugin.TalnedexGPTChaseSpeed.Value;
 			agent.acceleration = 40f;
@@ -190,14 +189,14 @@ public class TalnedexGPTAI : EnemyAI
 			}
 			break;
 		}
-		case 2:
+		case StateHolding:
 			// While holding it stands still on its own position.
 			movingTowardsTargetPlayer = false;
 			agent.speed = 0f;
 			SetDestinationToPosition(transform.position, false);
 			break;
-		case 3:
-		case 4:
+		case StateFlee:
+		case StateWalkAway:
 		{
 			movingTowardsTargetPlayer = false;
 			agent.speed = Plugin.TalnedexGPTRetreatSpeed.Value;
@@ -206,12 +205,11 @@ public class TalnedexGPTAI : EnemyAI
 			if (retargetTimer <= 0f)
 			{
 				retargetTimer = 1.5f;
-				// State 3 flees from the point it was hit from; state 4 moves away from all
-				// players.
-				Transform val3 = ((currentBehaviourStateIndex == 3) ? ChooseFarthestNodeFromPosition(runFrom, false, 0, false, 50, -1) : FarthestNodeFromPlayers());
-				if (val3 != null)
+				// Flee runs from the point it was hit from; WalkAway moves away from all players.
+				Transform away = currentBehaviourStateIndex == StateFlee ? ChooseFarthestNodeFromPosition(runFrom, false, 0, false, 50, -1) : FarthestNodeFromPlayers();
+				if (away != null)
 				{
-					SetDestinationToPosition(val3.position, false);
+					SetDestinationToPosition(away.position, false);
 				}
 			}
 			stateTimer -= AIIntervalTime;
@@ -226,40 +224,39 @@ public class TalnedexGPTAI : EnemyAI
 
 	private Transform NodeNearClosestPlayer()
 	{
-		PlayerControllerB val = null;
-		float num = float.MaxValue;
-		PlayerControllerB[] allPlayerScripts = StartOfRound.Instance.allPlayerScripts;
-		foreach (PlayerControllerB val2 in allPlayerScripts)
+		PlayerControllerB closest = null;
+		float closestDistance = float.MaxValue;
+		foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
 		{
-			if (val2 != null && val2.isPlayerControlled && !val2.isPlayerDead && val2.isInsideFactory)
+			if (player != null && player.isPlayerControlled && !player.isPlayerDead && player.isInsideFactory)
 			{
-				float sqrMagnitude = (val2.transform.position - transform.position).sqrMagnitude;
-				if (sqrMagnitude < num)
+				float distance = (player.transform.position - transform.position).sqrMagnitude;
+				if (distance < closestDistance)
 				{
-					num = sqrMagnitude;
-					val = val2;
+					closestDistance = distance;
+					closest = player;
 				}
 			}
 		}
-		if (!(val != null))
+		if (closest == null)
 		{
 			return null;
 		}
-		return ChooseClosestNodeToPosition(val.transform.position, false, 0);
+		return ChooseClosestNodeToPosition(closest.transform.position, false, 0);
 	}
 
 	public override void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0)
 	{
 		base.DetectNoise(noisePosition, noiseLoudness, timesPlayedInOneSpot, noiseID);
-		if (!IsOwner || isEnemyDead || currentBehaviourStateIndex != 0)
+		if (!IsOwner || isEnemyDead || currentBehaviourStateIndex != StateRoam)
 		{
 			return;
 		}
-		float num = Vector3.Distance(transform.position, noisePosition);
+		float distance = Vector3.Distance(transform.position, noisePosition);
 		// Noises closer than 1.5 m are ignored. The hearing range scales with loudness clamped to
 		// 0.3–1.5. With a range of 20, loudness 0.1 is heard within 6 m and loudness 2 within 30
 		// m.
-		if (!(num < 1.5f) && !(num > Plugin.TalnedexGPTHearingRange.Value * Mathf.Clamp(noiseLoudness, 0.3f, 1.5f)) && NavMesh.SamplePosition(noisePosition, out NavMeshHit hit, 4f, -1) && SetDestinationToPosition(hit.position, true))
+		if (!(distance < 1.5f) && !(distance > Plugin.TalnedexGPTHearingRange.Value * Mathf.Clamp(noiseLoudness, 0.3f, 1.5f)) && NavMesh.SamplePosition(noisePosition, out NavMeshHit hit, 4f, -1) && SetDestinationToPosition(hit.position, true))
 		{
 			StopSearch(roamSearch, true);
 			investigating = true;
@@ -271,30 +268,28 @@ public class TalnedexGPTAI : EnemyAI
 	private Transform FarthestNodeFromPlayers()
 	{
 		Transform result = null;
-		float num = -1f;
-		GameObject[] nodes = allAINodes;
-		foreach (GameObject val in nodes)
+		float bestDistance = -1f;
+		foreach (GameObject node in allAINodes)
 		{
-			if (val == null)
+			if (node == null)
 			{
 				continue;
 			}
-			float num2 = float.MaxValue;
-			PlayerControllerB[] allPlayerScripts = StartOfRound.Instance.allPlayerScripts;
-			foreach (PlayerControllerB val2 in allPlayerScripts)
+			float nearest = float.MaxValue;
+			foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
 			{
-				if (!(val2 == null) && val2.isPlayerControlled && !val2.isPlayerDead)
+				if (player != null && player.isPlayerControlled && !player.isPlayerDead)
 				{
-					num2 = Mathf.Min(num2, (val2.transform.position - val.transform.position).sqrMagnitude);
+					nearest = Mathf.Min(nearest, (player.transform.position - node.transform.position).sqrMagnitude);
 				}
 			}
 			// Keeps the reachable node whose nearest living player is farthest away. With no
 			// living players every node scores MaxValue, and the strict comparison keeps the first
 			// reachable one.
-			if (!(num2 <= num) && agent.CalculatePath(val.transform.position, path1) && path1.status == NavMeshPathStatus.PathComplete)
+			if (!(nearest <= bestDistance) && agent.CalculatePath(node.transform.position, path1) && path1.status == NavMeshPathStatus.PathComplete)
 			{
-				num = num2;
-				result = val.transform;
+				bestDistance = nearest;
+				result = node.transform;
 			}
 		}
 		return result;
@@ -307,7 +302,7 @@ public class TalnedexGPTAI : EnemyAI
 		targetPlayer = null;
 		stateTimer = Random.Range(Plugin.TalnedexGPTRetreatMin.Value, Plugin.TalnedexGPTRetreatMax.Value);
 		retargetTimer = 0f;
-		SwitchToBehaviourState(4);
+		SwitchToBehaviourState(StateWalkAway);
 	}
 
 	private void BackToRoaming()
@@ -316,7 +311,7 @@ public class TalnedexGPTAI : EnemyAI
 		targetPlayer = null;
 		investigating = false;
 		aloneTimer = 0f;
-		SwitchToBehaviourState(0);
+		SwitchToBehaviourState(StateRoam);
 		StartSearch(transform.position, roamSearch);
 	}
 
@@ -338,13 +333,13 @@ public class TalnedexGPTAI : EnemyAI
 		base.OnCollideWithPlayer(other);
 		// The one-second local cooldown stops repeated requests while touching. The server checks
 		// the state again when the request arrives.
-		if ((currentBehaviourStateIndex == 0 || currentBehaviourStateIndex == 1) && rollRoutine == null && !(inSpecialAnimationWithPlayer != null) && !(Time.time < localGrabRequestCooldown))
+		if ((currentBehaviourStateIndex == StateRoam || currentBehaviourStateIndex == StateChase) && rollRoutine == null && inSpecialAnimationWithPlayer == null && !(Time.time < localGrabRequestCooldown))
 		{
-			PlayerControllerB val = MeetsStandardPlayerCollisionConditions(other, false, false);
-			if (!(val == null) && !(val.inAnimationWithEnemy != null))
+			PlayerControllerB player = MeetsStandardPlayerCollisionConditions(other, false, false);
+			if (player != null && player.inAnimationWithEnemy == null)
 			{
 				localGrabRequestCooldown = Time.time + 1f;
-				GrabRequestServerRpc((int)val.playerClientId);
+				GrabRequestServerRpc((int)player.playerClientId);
 			}
 		}
 	}
@@ -361,9 +356,9 @@ public class TalnedexGPTAI : EnemyAI
 		// server, when the handler sets the stage to Execute.
 		if (__rpc_exec_stage != __RpcExecStage.Execute && (networkManager.IsClient || networkManager.IsHost))
 		{
-			FastBufferWriter val = __beginSendServerRpc(908896461u, default(ServerRpcParams), RpcDelivery.Reliable);
-			BytePacker.WriteValueBitPacked(val, playerId);
-			__endSendServerRpc(ref val, 908896461u, default(ServerRpcParams), RpcDelivery.Reliable);
+			FastBufferWriter writer = __beginSendServerRpc(908896461u, default(ServerRpcParams), RpcDelivery.Reliable);
+			BytePacker.WriteValueBitPacked(writer, playerId);
+			__endSendServerRpc(ref writer, 908896461u, default(ServerRpcParams), RpcDelivery.Reliable);
 		}
 		if (__rpc_exec_stage != __RpcExecStage.Execute || (!networkManager.IsServer && !networkManager.IsHost))
 		{
@@ -372,7 +367,7 @@ public class TalnedexGPTAI : EnemyAI
 		__rpc_exec_stage = __RpcExecStage.Send;
 		// The state may have changed since the client asked, so fleeing, dead or already-busy
 		// requests are dropped here.
-		if (isEnemyDead || rollRoutine != null || inSpecialAnimationWithPlayer != null || currentBehaviourStateIndex == 3 || currentBehaviourStateIndex == 4)
+		if (isEnemyDead || rollRoutine != null || inSpecialAnimationWithPlayer != null || currentBehaviourStateIndex == StateFlee || currentBehaviourStateIndex == StateWalkAway)
 		{
 			return;
 		}
@@ -382,27 +377,27 @@ public class TalnedexGPTAI : EnemyAI
 		{
 			return;
 		}
-		PlayerControllerB val2 = allPlayerScripts[playerId];
-		if (!CanTarget(val2))
+		PlayerControllerB player = allPlayerScripts[playerId];
+		if (!CanTarget(player))
 		{
 			return;
 		}
 		ResetDayIfNeeded();
-		GrabsToday.TryGetValue(val2.playerClientId, out var value);
-		value++;
-		GrabsToday[val2.playerClientId] = value;
-		int num = 0;
+		GrabsToday.TryGetValue(player.playerClientId, out var grabs);
+		grabs++;
+		GrabsToday[player.playerClientId] = grabs;
+		int unluckyMask = 0;
 		// The grab count picks how many faces from UnluckyOrder turn unlucky, up to all five. On a
 		// third grab faces 4, 2 and 6 are set, so the mask is 16 | 4 | 64 = 84. Face 5 is never in
 		// the list, so from the fifth grab on it is the only lucky roll.
-		for (int i = 0; i < Mathf.Min(value, UnluckyOrder.Length); i++)
+		for (int i = 0; i < Mathf.Min(grabs, UnluckyOrder.Length); i++)
 		{
-			num |= 1 << UnluckyOrder[i];
+			unluckyMask |= 1 << UnluckyOrder[i];
 		}
 		// The integer overload excludes its upper bound, so the roll is always 1 to 6.
 		int roll = Random.Range(1, 7);
 		int voiceSeed = Random.Range(0, int.MaxValue);
-		GrabClientRpc(playerId, roll, num, voiceSeed);
+		GrabClientRpc(playerId, roll, unluckyMask, voiceSeed);
 	}
 
 	[ClientRpc]
@@ -415,38 +410,38 @@ public class TalnedexGPTAI : EnemyAI
 		}
 		if (__rpc_exec_stage != __RpcExecStage.Execute && (networkManager.IsServer || networkManager.IsHost))
 		{
-			FastBufferWriter val = __beginSendClientRpc(4061762832u, default(ClientRpcParams), RpcDelivery.Reliable);
-			BytePacker.WriteValueBitPacked(val, playerId);
-			BytePacker.WriteValueBitPacked(val, roll);
-			BytePacker.WriteValueBitPacked(val, unluckyMask);
-			BytePacker.WriteValueBitPacked(val, voiceSeed);
-			__endSendClientRpc(ref val, 4061762832u, default(ClientRpcParams), RpcDelivery.Reliable);
+			FastBufferWriter writer = __beginSendClientRpc(4061762832u, default(ClientRpcParams), RpcDelivery.Reliable);
+			BytePacker.WriteValueBitPacked(writer, playerId);
+			BytePacker.WriteValueBitPacked(writer, roll);
+			BytePacker.WriteValueBitPacked(writer, unluckyMask);
+			BytePacker.WriteValueBitPacked(writer, voiceSeed);
+			__endSendClientRpc(ref writer, 4061762832u, default(ClientRpcParams), RpcDelivery.Reliable);
 		}
 		if (__rpc_exec_stage != __RpcExecStage.Execute || (!networkManager.IsClient && !networkManager.IsHost))
 		{
 			return;
 		}
 		__rpc_exec_stage = __RpcExecStage.Send;
-		PlayerControllerB val2 = StartOfRound.Instance.allPlayerScripts[playerId];
-		if (isEnemyDead || val2 == null || val2.isPlayerDead)
+		PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[playerId];
+		if (isEnemyDead || player == null || player.isPlayerDead)
 		{
 			return;
 		}
 		// Ends any other interaction the player is in before they are grabbed.
-		if (val2.inSpecialInteractAnimation && val2.currentTriggerInAnimationWith != null)
+		if (player.inSpecialInteractAnimation && player.currentTriggerInAnimationWith != null)
 		{
-			val2.currentTriggerInAnimationWith.CancelAnimationExternally();
+			player.currentTriggerInAnimationWith.CancelAnimationExternally();
 		}
-		SwitchToBehaviourStateOnLocalClient(2);
-		inSpecialAnimationWithPlayer = val2;
-		val2.inSpecialInteractAnimation = true;
-		val2.inAnimationWithEnemy = this;
+		SwitchToBehaviourStateOnLocalClient(StateHolding);
+		inSpecialAnimationWithPlayer = player;
+		player.inSpecialInteractAnimation = true;
+		player.inAnimationWithEnemy = this;
 		// Only one roll runs at a time.
 		if (rollRoutine != null)
 		{
 			StopCoroutine(rollRoutine);
 		}
-		rollRoutine = StartCoroutine(RollTheDie(val2, roll, unluckyMask, voiceSeed));
+		rollRoutine = StartCoroutine(RollTheDie(player, roll, unluckyMask, voiceSeed));
 	}
 
 	private IEnumerator RollTheDie(PlayerControllerB player, int roll, int unluckyMask, int voiceSeed)
@@ -593,9 +588,9 @@ public class TalnedexGPTAI : EnemyAI
 		}
 		enemyHP -= force;
 		// Read before CancelRoll, which clears both the coroutine and the held player.
-		bool num = rollRoutine != null || inSpecialAnimationWithPlayer != null;
+		bool wasHolding = rollRoutine != null || inSpecialAnimationWithPlayer != null;
 		CancelRoll();
-		bubble.Say(num ? "Hey! No fair!" : "Ow!", true);
+		bubble.Say(wasHolding ? "Hey! No fair!" : "Ow!", true);
 		if (!IsOwner)
 		{
 			return;
@@ -607,11 +602,11 @@ public class TalnedexGPTAI : EnemyAI
 		}
 		StopSearch(roamSearch, true);
 		// With no known hitter it flees from its own spot.
-		runFrom = ((!(playerWhoHit != null)) ? transform.position : playerWhoHit.transform.position);
+		runFrom = playerWhoHit == null ? transform.position : playerWhoHit.transform.position;
 		stateTimer = 5f;
 		retargetTimer = 0f;
 		movingTowardsTargetPlayer = false;
-		SwitchToBehaviourState(3);
+		SwitchToBehaviourState(StateFlee);
 	}
 
 	public override void KillEnemy(bool destroy = false)
@@ -637,12 +632,12 @@ public class TalnedexGPTAI : EnemyAI
 		{
 			// Runs after movement each frame, so the held player stays pinned to the hold point.
 			player.transform.position = holdPoint.position;
-			Vector3 val = model.position - holdPoint.position;
-			val.y = 0f;
+			Vector3 toModel = model.position - holdPoint.position;
+			toModel.y = 0f;
 			// LookRotation needs a non-zero direction.
-			if (val.sqrMagnitude > 0.001f)
+			if (toModel.sqrMagnitude > 0.001f)
 			{
-				player.transform.rotation = Quaternion.LookRotation(val);
+				player.transform.rotation = Quaternion.LookRotation(toModel);
 			}
 		}
 		if (!fitted && bodyAnimator != null && Time.time >= fitAt && !isEnemyDead)
@@ -653,9 +648,9 @@ public class TalnedexGPTAI : EnemyAI
 		{
 			// Speed is measured from the position change. A zero delta time, as when paused, gives
 			// 0.
-			float num = ((Time.deltaTime > 0f) ? ((transform.position - lastPosition).magnitude / Time.deltaTime) : 0f);
+			float speed = Time.deltaTime > 0f ? (transform.position - lastPosition).magnitude / Time.deltaTime : 0f;
 			lastPosition = transform.position;
-			smoothedSpeed = Mathf.Lerp(smoothedSpeed, num, Time.deltaTime * 8f);
+			smoothedSpeed = Mathf.Lerp(smoothedSpeed, speed, Time.deltaTime * 8f);
 			bodyAnimator.SetFloat("Speed", isEnemyDead ? 0f : smoothedSpeed);
 			// Animation speeds up with movement: at 5 m/s it plays at 2x, capped at 3.2x. It stays
 			// at 1x while holding or dead.
@@ -663,7 +658,7 @@ public class TalnedexGPTAI : EnemyAI
 		}
 		else
 		{
-			if (!(model != null))
+			if (model == null)
 			{
 				return;
 			}
@@ -675,7 +670,7 @@ public class TalnedexGPTAI : EnemyAI
 				return;
 			}
 			// The idle bob runs twice as fast while chasing.
-			bobTime += Time.deltaTime * ((currentBehaviourStateIndex == 1) ? 4f : 2f);
+			bobTime += Time.deltaTime * (currentBehaviourStateIndex == StateChase ? 4f : 2f);
 			model.localPosition = new Vector3(0f, 1.35f + Mathf.Sin(bobTime) * 0.08f, 0f);
 		}
 	}
@@ -684,20 +679,19 @@ public class TalnedexGPTAI : EnemyAI
 	{
 		// Set first so the fit runs only once, even when nothing gets scaled.
 		fitted = true;
-		float num = float.MinValue;
-		SkinnedMeshRenderer[] componentsInChildren = model.GetComponentsInChildren<SkinnedMeshRenderer>();
-		foreach (SkinnedMeshRenderer val in componentsInChildren)
+		float top = float.MinValue;
+		foreach (SkinnedMeshRenderer skin in model.GetComponentsInChildren<SkinnedMeshRenderer>())
 		{
-			num = Mathf.Max(num, val.bounds.max.y);
+			top = Mathf.Max(top, skin.bounds.max.y);
 		}
-		float num2 = num - transform.position.y;
+		float height = top - transform.position.y;
 		// Heights under 0.2 m are skipped, including the case of no skinned meshes, where the top
 		// stays at MinValue. A model topping out at 1.6 m with a target of 2.4 m is scaled by 1.5.
-		if (!(num2 < 0.2f) && !(targetHeight <= 0f))
+		if (!(height < 0.2f) && !(targetHeight <= 0f))
 		{
-			float num3 = targetHeight / num2;
-			model.localScale *= num3;
-			Plugin.Log.LogInfo($"TalnedexGPT stood {num2:0.00} m tall; scaled by {num3:0.00} to {targetHeight:0.00} m.");
+			float scale = targetHeight / height;
+			model.localScale *= scale;
+			Plugin.Log.LogInfo($"TalnedexGPT stood {height:0.00} m tall; scaled by {scale:0.00} to {targetHeight:0.00} m.");
 		}
 	}
 
@@ -729,9 +723,9 @@ public class TalnedexGPTAI : EnemyAI
 		NetworkManager networkManager = target.NetworkManager;
 		if ((object)networkManager != null && networkManager.IsListening)
 		{
-			ByteUnpacker.ReadValueBitPacked(reader, out int value);
+			ByteUnpacker.ReadValueBitPacked(reader, out int playerId);
 			target.__rpc_exec_stage = __RpcExecStage.Execute;
-			((TalnedexGPTAI)target).GrabRequestServerRpc(value);
+			((TalnedexGPTAI)target).GrabRequestServerRpc(playerId);
 			target.__rpc_exec_stage = __RpcExecStage.Send;
 		}
 	}
@@ -741,12 +735,12 @@ public class TalnedexGPTAI : EnemyAI
 		NetworkManager networkManager = target.NetworkManager;
 		if ((object)networkManager != null && networkManager.IsListening)
 		{
-			ByteUnpacker.ReadValueBitPacked(reader, out int value);
-			ByteUnpacker.ReadValueBitPacked(reader, out int value2);
-			ByteUnpacker.ReadValueBitPacked(reader, out int value3);
-			ByteUnpacker.ReadValueBitPacked(reader, out int value4);
+			ByteUnpacker.ReadValueBitPacked(reader, out int playerId);
+			ByteUnpacker.ReadValueBitPacked(reader, out int roll);
+			ByteUnpacker.ReadValueBitPacked(reader, out int unluckyMask);
+			ByteUnpacker.ReadValueBitPacked(reader, out int voiceSeed);
 			target.__rpc_exec_stage = __RpcExecStage.Execute;
-			((TalnedexGPTAI)target).GrabClientRpc(value, value2, value3, value4);
+			((TalnedexGPTAI)target).GrabClientRpc(playerId, roll, unluckyMask, voiceSeed);
 			target.__rpc_exec_stage = __RpcExecStage.Send;
 		}
 	}

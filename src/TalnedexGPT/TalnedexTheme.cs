@@ -120,7 +120,7 @@ public class TalnedexThemePlayer : MonoBehaviour
             return;
         }
 
-        bool hunting = ai.currentBehaviourStateIndex == 1 || ai.currentBehaviourStateIndex == 2;
+        bool hunting = ai.currentBehaviourStateIndex == TalnedexGPTAI.StateChase || ai.currentBehaviourStateIndex == TalnedexGPTAI.StateHolding;
         // Rewinds only when already silent, so a hunt resumed mid-fade keeps its place.
         if (hunting && !wasHunting && source.volume < 0.01f)
             source.time = 0f; // a fresh hunt starts the loop from the top
