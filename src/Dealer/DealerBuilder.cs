@@ -113,11 +113,10 @@ public static class DealerBuilder {
 
         // The speech bubble above the croupier: a dark quad behind the text,
         // both hidden until she speaks.
-        float croupierHeight = CroupierHeight;
         var bubbleRoot = new GameObject("Bubble").transform;
         bubbleRoot.SetParent(table.transform, false);
         // 0.35 above the croupier's 2.5, at 2.85, over where she stands.
-        bubbleRoot.localPosition = new Vector3(0f, croupierHeight + 0.35f, croupierZ);
+        bubbleRoot.localPosition = new Vector3(0f, CroupierHeight + 0.35f, croupierZ);
         var background = GameObject.CreatePrimitive(PrimitiveType.Quad);
         Object.DestroyImmediate(background.GetComponent<Collider>());
         background.transform.SetParent(bubbleRoot, false);
@@ -176,7 +175,7 @@ public static class DealerBuilder {
         dealer.betTrigger = bet;
         dealer.hitTrigger = hit;
         dealer.standTrigger = stand;
-        dealer.croupierHeight = croupierHeight;
+        dealer.croupierHeight = CroupierHeight;
         dealer.view = table.AddComponent<DealerView>();
         dealer.view.croupierModel = croupierModel;
     }

@@ -28,16 +28,16 @@ internal static class DealerSpotPatch {
             var container = __instance.mapPropsContainer != null
                 ? __instance.mapPropsContainer.transform
                 : null;
-            var spot = Object.Instantiate(
+            var table = Object.Instantiate(
                 DealerBuilder.Prefab,
                 transform.position,
                 transform.rotation,
                 container
             );
-            spot.GetComponent<NetworkObject>().Spawn(true);
+            table.GetComponent<NetworkObject>().Spawn(true);
             // Tracked with the round's other synced objects.
-            __instance.spawnedSyncedObjects.Add(spot);
-            Plugin.Log.LogInfo($"Spawned the Dealer's table in the casino room.");
+            __instance.spawnedSyncedObjects.Add(table);
+            Plugin.Log.LogInfo("Spawned the Dealer's table in the casino room.");
             return;
         }
     }

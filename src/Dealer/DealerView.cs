@@ -67,11 +67,11 @@ public class DealerView : MonoBehaviour
         back.transform.localScale = new Vector3(0.80f, 0.85f, 1f);
 
         betPad = Pad("BET", "hold scrap, then use", 0f, new Color(0.62f, 0.48f, 0.12f), 1.5f);
-        hitPad = Pad("HIT", "another card", LabelX, new Color(0.10f, 0.45f, 0.20f));
-        standPad = Pad("STAND", "keep this hand", -0.95f, new Color(0.55f, 0.10f, 0.10f));
+        hitPad = Pad("HIT", "another card", DealerBuilder.PadOffset, new Color(0.10f, 0.45f, 0.20f));
+        standPad = Pad("STAND", "keep this hand", -DealerBuilder.PadOffset, new Color(0.55f, 0.10f, 0.10f));
         dealerLabel = FlatText("DealerTotal", new Vector3(LabelX, Felt, DealerRowZ));
         playerLabel = FlatText("PlayerTotal", new Vector3(LabelX, Felt, PlayerRowZ));
-        ShowPads(0, false);
+        ShowPads(DealerTable.Idle, false);
 
         // 3D and attached to the table, so walking around it hears the dealer rather than the
         // whole room.
@@ -118,9 +118,9 @@ public class DealerView : MonoBehaviour
     public void Show(int phase, string playerName, List<int> player, List<int> dealer, bool holeHidden, bool myTurn)
     {
         ShowPads(phase, myTurn);
-        // Phase 0 or an empty player hand means a new round. The felt is swept only if something
+        // Idle or an empty player hand means a new round. The felt is swept only if something
         // is on it, so repeated updates do not queue empty sweeps.
-        if (phase == 0 || player.Count == 0)
+        if (phase == DealerTable.Idle || player.Count == 0)
         {
             // The shown counts are cleared now, not when the sweep plays, so a hand that arrives
             // while the sweep still waits in the queue is dealt from index 0 after it.
@@ -166,17 +166,17 @@ public class DealerView : MonoBehaviour
         holeDown = holeHidden && dealer.Count > 1;
 
         // Copies, because the totals are written only after the queued deals have played.
-        var shownPlayer = new System.Collections.Generic.List<int>(player);
-        var shownDealer = new System.Collections.Generic.List<int>(dealer);
+        var shownPlayer = new List<int>(player);
+        var shownDealer = new List<int>(dealer);
         Enqueue(Labels(playerName, shownPlayer, shownDealer, holeHidden));
     }
 
     private void ShowPads(int phase, bool myTurn)
     {
-        // Phase 0 shows only BET and phase 1 only HIT and STAND. Any other phase shows no pads.
-        betPad.SetActive(phase == 0);
-        hitPad.SetActive(phase == 1);
-        standPad.SetActive(phase == 1);
+        // Idle shows only BET and PlayerTurn only HIT and STAND. Any other phase shows no pads.
+        betPad.SetActive(phase == DealerTable.Idle);
+        hitPad.SetActive(phase == DealerTable.PlayerTurn);
+        standPad.SetActive(phase == DealerTable.PlayerTurn);
     }
 
     // One animation at a time. The server advances the hand while a clip is still playing, so
@@ -324,7 +324,7 @@ public class DealerView : MonoBehaviour
 
     // The player's own controller moves them every frame, so the drag is re-applied from
     // LateUpdate rather than set once from a coroutine.
-    private GameNetcodeStuff.PlayerControllerB dragged;
+    private PlayerControllerB dragged;
     private Vector3 draggedTo;
     private float killLean;
 
@@ -356,7 +356,7 @@ public class DealerView : MonoBehaviour
         while (p < 1f)
         {
             if (victim == null || victim.isPlayerDead) break;
-            float take = Ease(p, 0f, Release);
+            float take = Ease(p, 0f, 0.28f);
             float raise = Ease(p, 0.3f, 0.60f);
             float deal = Ease(p, 0.60f, 0.86f);
             float undress = Mathf.Clamp01((p - 0.93f) / 0.07f);
@@ -372,7 +372,7 @@ public class DealerView : MonoBehaviour
             rightGoal = Vector3.Lerp(RightRest, grip, take);
             effort = take;
             // The body leans in with the hand as it takes hold.
-            killLean = take * FirstCardX;
+            killLean = take * 0.35f;
             yield return null;
             p += Time.deltaTime / KillSeconds;
         }
@@ -388,7 +388,7 @@ public class DealerView : MonoBehaviour
         {
             // Cleared before KillPlayer so the player is not left stuck in the interaction.
             victim.inSpecialInteractAnimation = false;
-            var onto = (transform.position + Vector3.up * 1.26f - victim.transform.position).normalized;
+            var onto = (transform.position + Vector3.up * DealerBuilder.FeltHeight - victim.transform.position).normalized;
             // Thrown toward the felt at 9, plus 4 downward, so the body lands on the table and not
             // past it.
             victim.KillPlayer(onto * 9f + Vector3.down * 4f, true, CauseOfDeath.Bludgeoning, 0);
@@ -399,7 +399,7 @@ public class DealerView : MonoBehaviour
             // Lerps from the current goal each frame, so the return slows as it nears rest.
             rightGoal = Vector3.Lerp(rightGoal, RightRest, Ease(p, 0f, 1f));
             effort = 1f - p;
-            killLean = (1f - p) * FirstCardX;
+            killLean = (1f - p) * 0.35f;
             yield return null;
             p += Time.deltaTime / 0.4f;
         }
@@ -408,7 +408,7 @@ public class DealerView : MonoBehaviour
         killLean = 0f;
         if (croupier != null) croupier.SetTrigger("Unlucky");
         // Keeps the hands off the table for the animator's reaction after the kill.
-        React(KillDelay);
+        React(1.8f);
     }
 
     // Takes the hands off the table for a while. They ease back once the time is up, instead
@@ -432,7 +432,7 @@ public class DealerView : MonoBehaviour
         // At zero weight the animated pose is left untouched.
         if (handsWeight <= 0.001f) return;
         // The two hands bob 0.006 in opposite directions.
-        float bob = Mathf.Sin(Time.time * 1.6f) * StackStep;
+        float bob = Mathf.Sin(Time.time * 1.6f) * 0.006f;
         var reach = transform.TransformPoint(rightGoal + Vector3.up * bob);
         var offhand = transform.TransformPoint(leftGoal - Vector3.up * bob);
 
@@ -516,19 +516,16 @@ public class DealerView : MonoBehaviour
             // A little of the true direction, 0.35, is mixed in so the hand tips slightly down.
             // When the reach is near vertical, the flat direction falls back to the model's
             // forward.
-            var flatWanted = (flat.sqrMagnitude > 1e-4f ? flat.normalized : croupierModel.forward) + pointing * FirstCardX;
+            var flatWanted = (flat.sqrMagnitude > 1e-4f ? flat.normalized : croupierModel.forward) + pointing * 0.35f;
             wrist.rotation = Quaternion.FromToRotation(middle.position - wrist.position, flatWanted.normalized) * wrist.rotation;
         }
 
         // Blending only when the weight is partial leaves the IK result as it is at full weight.
         if (handsWeight < 0.999f)
         {
-            var rested = upper.rotation;
-            var foreRested = fore.localRotation;
-            var wristRested = wrist.localRotation;
-            upper.rotation = Quaternion.Slerp(savedUpper, rested, handsWeight);
-            fore.localRotation = Quaternion.Slerp(savedFore, foreRested, handsWeight);
-            wrist.localRotation = Quaternion.Slerp(savedWrist, wristRested, handsWeight);
+            upper.rotation = Quaternion.Slerp(savedUpper, upper.rotation, handsWeight);
+            fore.localRotation = Quaternion.Slerp(savedFore, fore.localRotation, handsWeight);
+            wrist.localRotation = Quaternion.Slerp(savedWrist, wrist.localRotation, handsWeight);
         }
     }
 
@@ -676,8 +673,8 @@ public class DealerView : MonoBehaviour
         {
             // The hand goes out over the middle of the table first, then the cards follow it
             // back into the shoe.
-            float raise = Ease(p, 0f, FirstCardX);
-            float settle = Ease(p, FirstCardX, 0.8f);
+            float raise = Ease(p, 0f, 0.35f);
+            float settle = Ease(p, 0.35f, 0.8f);
             float home = Ease(p, 0.8f, 1f);
             rightGoal = Vector3.Lerp(Vector3.Lerp(Vector3.Lerp(RightRest, middle, raise), shoeTop, settle), RightRest, home);
             effort = raise * (1f - home);
