@@ -58,7 +58,7 @@ public class KnightAI : EnemyAI
     private bool eyesOn = true;
     private int movesLeft;
     private float returnAt;
-    private PlayerControllerB touchMove;
+    private PlayerControllerB hitter;
     private NavMeshPath route;
     private static bool tipShown;
     // The room it spawned in: any moving player inside it is noticed, and a statue
@@ -106,12 +106,12 @@ public class KnightAI : EnemyAI
                 var p = players[i];
                 if (p == null) continue;
                 // movement since the last look; standing still and teleports are ignored
-                var v = Vector3.Distance(p.transform.position, lastSeenAt[i]);
+                var moved = Vector3.Distance(p.transform.position, lastSeenAt[i]);
                 // Recorded before the deaf and stun checks, so motion during those windows does
                 // not count once they end.
                 lastSeenAt[i] = p.transform.position;
                 // At one sample per 0.25 s, this wakes on roughly 0.8 to 12 m/s.
-                if (v < 0.2f || v > 3f) continue;
+                if (moved < 0.2f || moved > 3f) continue;
                 if (Time.time < deafUntil || Stunned) continue;
                 if (!PlayerIsTargetable(p, false, false, true) || !Notices(p)) continue;
                 Hunt(p);
@@ -122,12 +122,12 @@ public class KnightAI : EnemyAI
         }
 
         // Hunt. A player who hit it becomes the target once the stun wears off.
-        if (touchMove != null && !Stunned)
+        if (hitter != null && !Stunned)
         {
             // Cleared before the check, so a hitter who is untargetable or already the target is
             // dropped, not retried.
-            var hit = touchMove;
-            touchMove = null;
+            var hit = hitter;
+            hitter = null;
             if (PlayerIsTargetable(hit, false, false, true) && hit != targetPlayer)
             {
                 Hunt(hit);
@@ -214,7 +214,7 @@ public class KnightAI : EnemyAI
     private void BecomeStatue(bool rest)
     {
         targetPlayer = null;
-        touchMove = null;
+        hitter = null;
         // A rest after giving up keeps it deaf for 15 s, losing the target only 1.5 s. Either way
         // it may warp home only after 15 s.
         deafUntil = Time.time + (rest ? RestSeconds : 1.5f);
@@ -257,31 +257,31 @@ public class KnightAI : EnemyAI
         var bestKey = float.MaxValue;
         // Sizes scale the two-by-one move. At 2 the offsets are 4 and 2 m, at 1.5 they are 3 and
         // 1.5 m, at 1 they are 2 and 1 m.
-        foreach (var radius in new[] { Square, JumpHeight, 1f })
+        foreach (var radius in new[] { Square, 1.5f, 1f })
         {
             for (var i = 0; i < 8; i++) // both signs of each axis, long side on x or on z
             {
                 // Bit 0 picks the long axis, bit 1 the sign of x, bit 2 the sign of z. At size 2,
                 // i = 3 gives (-2, 0, 4).
-                var dx = ((i & 1) == 0 ? Square : 1f) * ((i & 2) == 0 ? 1f : -1f) * radius;
-                var dz = ((i & 1) == 0 ? 1f : Square) * ((i & 4) == 0 ? 1f : -1f) * radius;
+                var dx = ((i & 1) == 0 ? 2f : 1f) * ((i & 2) == 0 ? 1f : -1f) * radius;
+                var dz = ((i & 1) == 0 ? 1f : 2f) * ((i & 4) == 0 ? 1f : -1f) * radius;
                 var offset = new Vector3(dx, 0f, dz);
                 if (!NavMesh.SamplePosition(from + offset, out var nav, 0.8f, -1)) continue;
-                var same = nav.position;
+                var landing = nav.position;
                 // a landing more than a level up or down is off the board
-                if (Mathf.Abs(same.y - from.y) > 2.5f) continue;
+                if (Mathf.Abs(landing.y - from.y) > 2.5f) continue;
                 float fromLength;
-                if (!Route(from, same, out fromLength)) continue;
+                if (!Route(from, landing, out fromLength)) continue;
                 // a landing behind a wall, only reachable by a long detour, is off the board too
                 if (fromLength > offset.magnitude * 2.5f + 1f) continue;
-                var flat = Vector3.ProjectOnPlane(same - to, Vector3.up).magnitude;
+                var flat = Vector3.ProjectOnPlane(landing - to, Vector3.up).magnitude;
                 float key;
                 // 1.17 m lies inside the 1.3 m capture radius. Subtracting 1000 puts every
                 // adjacent landing ahead of any route while still ranking them by closeness.
                 if (flat <= 1.17f) key = flat - 1000f; // already adjacent: prefer over any route
-                else if (Route(same, to, out var tail)) key = tail; // real route: full length
+                else if (Route(landing, to, out var tail)) key = tail; // real route: full length
                 else key = 500f + flat; // no route: straight-line distance, after all routes
-                if (key < bestKey) { bestKey = key; best = same; found = true; }
+                if (key < bestKey) { bestKey = key; best = landing; found = true; }
             }
             if (found) break;
         }
@@ -302,7 +302,7 @@ public class KnightAI : EnemyAI
         length = 0f;
         // Only the end point is snapped, within 2 m. The shared path object is overwritten by each
         // call.
-        if (!NavMesh.SamplePosition(to, out var hit, Square, -1)) return false;
+        if (!NavMesh.SamplePosition(to, out var hit, 2f, -1)) return false;
         if (!NavMesh.CalculatePath(from, hit.position, -1, route) || route.status != NavMeshPathStatus.PathComplete)
             return false;
         var corners = route.corners;
@@ -354,17 +354,17 @@ public class KnightAI : EnemyAI
         // Only the server clears jumping and judges the capture and the give-up.
         if (!IsServer) yield break;
         jumping = false;
-        var closed = targetPlayer;
+        var target = targetPlayer;
         // With no target left, jumping is still cleared and Update turns it back to a statue.
-        if (closed == null || closed.isPlayerDead) yield break;
+        if (target == null || target.isPlayerDead) yield break;
         // a target a level above or below is not captured
-        var d = closed.transform.position - to;
+        var d = target.transform.position - to;
         if (Mathf.Abs(d.y) < 2.5f)
         {
             var flat = Vector3.ProjectOnPlane(d, Vector3.up).magnitude;
             if (flat <= CaptureRadius)
             {
-                CaptureClientRpc((int)closed.playerClientId); // same tick as the landing
+                CaptureClientRpc((int)target.playerClientId); // same tick as the landing
                 yield break;
             }
         }
@@ -418,7 +418,7 @@ public class KnightAI : EnemyAI
             if (PlayerIsTargetable(playerWhoHit, false, false, true)) Hunt(playerWhoHit);
             return;
         }
-        touchMove = playerWhoHit; // taken up after the stun wears off
+        hitter = playerWhoHit; // taken up after the stun wears off
     }
 
     public override void OnCollideWithPlayer(Collider other) { } // touching never kills directly

@@ -44,33 +44,33 @@ namespace ElriRio.Knight
             body.name = "Model";
 
             // The whole model goes on the enemies layer; the "Eye" renderers are handed to the AI.
-            var faceBits = new System.Collections.Generic.List<Renderer>();
+            var eyes = new System.Collections.Generic.List<Renderer>();
             // Passing true also reaches inactive children, so they get the layer and can be picked
             // up as eyes.
             foreach (Transform t in body.GetComponentsInChildren<Transform>(true))
             {
                 t.gameObject.layer = enemyLayer;
-                if (t.name == "Eye") faceBits.Add(t.GetComponent<Renderer>());
+                if (t.name == "Eye") eyes.Add(t.GetComponent<Renderer>());
             }
 
             // A red floor marker under the Knight.
-            GameObject red = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            GameObject mark = GameObject.CreatePrimitive(PrimitiveType.Quad);
             // Removed at once rather than at frame end, so the mark never collides with anything
             // or blocks raycasts.
-            Object.DestroyImmediate(red.GetComponent<Collider>());
-            red.name = "LandingMark";
-            red.transform.SetParent(prefab.transform, false);
+            Object.DestroyImmediate(mark.GetComponent<Collider>());
+            mark.name = "LandingMark";
+            mark.transform.SetParent(prefab.transform, false);
             // Lifted 0.05 so the quad doesn't sit exactly on the floor surface.
-            red.transform.localPosition = new Vector3(0f, 0.05f, 0f);
+            mark.transform.localPosition = new Vector3(0f, 0.05f, 0f);
             // A Unity quad faces -Z. A 90° turn about X lays it flat, facing up.
-            red.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-            red.transform.localScale = new Vector3(1.9f, 1.9f, 1f);
+            mark.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+            mark.transform.localScale = new Vector3(1.9f, 1.9f, 1f);
             // HDRP/Unlit is tried first, and Unlit/Color is the fallback when it isn't found.
             var paint = new Material(Shader.Find("HDRP/Unlit") ?? Shader.Find("Unlit/Color"));
             paint.color = new Color(0.9f, 0.05f, 0.03f);
             // HDRP's unlit shader reads _UnlitColor, not the main color, so both are set.
             if (paint.HasProperty("_UnlitColor")) paint.SetColor("_UnlitColor", new Color(0.9f, 0.05f, 0.03f));
-            red.GetComponent<Renderer>().sharedMaterial = paint;
+            mark.GetComponent<Renderer>().sharedMaterial = paint;
 
             // The game's hit detection: without this the shotgun passes through it.
             var collider = new GameObject("Collision");
@@ -84,9 +84,9 @@ namespace ElriRio.Knight
             hitbox.center = new Vector3(0f, 1.4f, 0f);
             // Centered at 1.4 with a height of 2.8, the box spans from the feet up to 2.8.
             hitbox.size = new Vector3(1.1f, 2.8f, 1.1f);
-            Rigidbody body2 = collider.AddComponent<Rigidbody>();
-            body2.isKinematic = true;
-            body2.useGravity = false;
+            Rigidbody hitboxBody = collider.AddComponent<Rigidbody>();
+            hitboxBody.isKinematic = true;
+            hitboxBody.useGravity = false;
             EnemyAICollisionDetect hitSensor = collider.AddComponent<EnemyAICollisionDetect>();
 
             // The scan node: close range, line of sight required.
@@ -110,8 +110,8 @@ namespace ElriRio.Knight
             ai.creatureSFX = Audio(prefab, "CreatureSFX", 40f);
             ai.eye = body.transform;
             ai.model = body.transform;
-            ai.eyes = faceBits.ToArray();
-            ai.mark = red.transform;
+            ai.eyes = eyes.ToArray();
+            ai.mark = mark.transform;
             ai.AIIntervalTime = 0.2f;
             ai.syncMovementSpeed = 0.05f;
             ai.updatePositionThreshold = 0.4f;
