@@ -29,7 +29,7 @@ internal static class TalnedexInteriorLoader {
         extended.MapTileSize = 1f;
 
         var levelMatching =
-            LevelMatchingProperties.Create((ExtendedContent)extended);
+            LevelMatchingProperties.Create(extended);
 
         // Zero leaves Experimentation out, a positive value is used as it is,
         // and a negative value means "as common as the game's own interiors

@@ -121,13 +121,13 @@ namespace ElriRio.LootBug
                     // The disc of radius 0.5 maps onto the circle inscribed in the unit UV square.
                     uvs[center + 1 + i] = new Vector2(0.5f + faceX * Mathf.Cos(a) * 0.5f, 0.5f + Mathf.Sin(a) * 0.5f);
                     // The index wraps back to the first rim vertex: at i = 39 it is center + 1.
-                    var jump = center + 1 + (i + 1) % ring;
+                    var next = center + 1 + (i + 1) % ring;
                     var t = (side * ring + i) * 3;
                     triangles[t] = center;
                     // The winding is reversed on the second face, so each face is front-facing on
                     // its own normal's side.
-                    triangles[t + 1] = side == 0 ? center + 1 + i : jump;
-                    triangles[t + 2] = side == 0 ? jump : center + 1 + i;
+                    triangles[t + 1] = side == 0 ? center + 1 + i : next;
+                    triangles[t + 2] = side == 0 ? next : center + 1 + i;
                 }
             }
 

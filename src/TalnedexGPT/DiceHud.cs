@@ -85,7 +85,7 @@ namespace ElriRio.TalnedexGPT
             // The unlucky faces, top-right.
             var badge = NewImage("Unlucky", (RectTransform)root.transform, new Vector2(260, 110),
                 Vector2.zero, new Color(0.55f, 0.05f, 0.05f, 0.9f));
-            var badgeRect = (RectTransform)badge.rectTransform;
+            var badgeRect = badge.rectTransform;
             badgeRect.anchorMin = badgeRect.anchorMax = new Vector2(1, 1);
             badgeRect.pivot = new Vector2(1, 1);
             badgeRect.anchoredPosition = new Vector2(-40, -40);
@@ -136,11 +136,11 @@ namespace ElriRio.TalnedexGPT
         // The game's own chat font, when the HUD has one.
         void UseGameFont()
         {
-            var monitor = HUDManager.Instance != null && HUDManager.Instance.chatText != null
+            var font = HUDManager.Instance != null && HUDManager.Instance.chatText != null
                 ? HUDManager.Instance.chatText.font : null;
-            if (monitor == null) return;
-            unluckyText.font = monitor;
-            resultText.font = monitor;
+            if (font == null) return;
+            unluckyText.font = font;
+            resultText.font = font;
         }
 
         // Starts a roll that lands on roll; the bits of mask mark the unlucky faces.

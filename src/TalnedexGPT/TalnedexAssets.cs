@@ -66,9 +66,8 @@ namespace ElriRio.TalnedexGPT
         /// </summary>
         static void RepairShaders(AssetBundle bundle)
         {
-            // broken counts every material visited, not only the failing ones. An empty renderer
-            // slot counts as unpairable.
-            int broken = 0, fixedUp = 0, unpairable = 0;
+            // An empty renderer slot counts as unpairable.
+            int total = 0, fixedUp = 0, unpairable = 0;
             var seenNames = new HashSet<string>();
             // Every material in the bundle, plus those the models and the table render.
             var materials = new HashSet<Material>(bundle.LoadAllAssets<Material>());
@@ -81,7 +80,7 @@ namespace ElriRio.TalnedexGPT
             }
             foreach (Material mat in materials)
             {
-                broken++;
+                total++;
 
                 if (mat.shader == null) { unpairable++; continue; }
                 string shaderName = mat.shader.name + (mat.shader.isSupported ? "" : " (unsupported)");
@@ -99,7 +98,7 @@ namespace ElriRio.TalnedexGPT
                 mat.renderQueue = queue;
                 fixedUp++;
             }
-            Plugin.Log.LogInfo("Bundle materials: " + broken + " (" + string.Join(", ", seenNames) + "); repaired " + fixedUp + ", still broken " + unpairable + ".");
+            Plugin.Log.LogInfo("Bundle materials: " + total + " (" + string.Join(", ", seenNames) + "); repaired " + fixedUp + ", still broken " + unpairable + ".");
         }
     }
 }
